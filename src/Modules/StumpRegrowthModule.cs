@@ -1,4 +1,5 @@
 using HarmonyLib;
+using Jotunn.Extensions;
 using UnityEngine;
 
 namespace EncounterQoL.Modules;

@@ -88,7 +88,6 @@ namespace EncounterQoL
             _modules.Register(new Modules.SharedChestsModule(Logger));
             _modules.Register(new Modules.ChestRecipeDiscoveryModule(Config, Logger));
             _modules.Register(new Modules.AnyBiomeCropsModule(Config, Logger));
-            _modules.Register(new Modules.FarmingPlantablesModule(Config, Logger));
             _modules.Register(new Modules.PlantGridModule(Config, Logger));
             _modules.Register(new Modules.TerrainRadiusModule());
             _modules.Register(new Modules.RecycleModule(Config, Logger));

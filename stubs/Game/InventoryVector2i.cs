@@ -1,0 +1,12 @@
+// Stand-in for the game's integer grid position (not the real game code): the x/y cell of an item in an inventory grid.
+public struct Vector2i
+{
+    public int x;
+    public int y;
+
+    public Vector2i(int x, int y)
+    {
+        this.x = x;
+        this.y = y;
+    }
+}
