@@ -304,14 +304,14 @@ namespace EncounterQoL.Modules
                 return;
             }
 
-            rows.Append("\n");
-            rows.Append(label);
-            rows.Append(": ");
-
             if (candidateModifier == equippedModifier)
             {
                 return;
             }
+
+            rows.Append("\n");
+            rows.Append(label);
+            rows.Append(": ");
 
             int candidateRank = GetModifierRank(candidateModifier);
             int equippedRank = GetModifierRank(equippedModifier);

@@ -38,6 +38,7 @@ namespace EncounterQoL.Modules
 
             _harmony = new Harmony("com.taltavia.encounterqol.yearroundseasonalitems");
             _harmony.PatchAll(typeof(PlayerUpdateKnownRecipesListPatch));
+            _harmony.PatchAll(typeof(PlayerLoadPatch));
         }
 
         public void Shutdown()

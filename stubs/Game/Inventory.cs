@@ -338,9 +338,13 @@ public partial class Inventory
 
     public ItemDrop.ItemData GetAmmoItem(string ammoName, string matchPrefabName = null)
     {
+        // Only ammo (and consumables used as ammo) is picked, never the weapon that names the type.
         foreach (ItemDrop.ItemData item in m_inventory)
         {
-            if (item.m_shared.m_ammoType == ammoName
+            ItemDrop.ItemData.ItemType type = item.m_shared.m_itemType;
+            bool ammo = type == ItemDrop.ItemData.ItemType.Ammo || type == ItemDrop.ItemData.ItemType.AmmoNonEquipable
+                || type == ItemDrop.ItemData.ItemType.Consumable;
+            if (ammo && item.m_shared.m_ammoType == ammoName
                 && (matchPrefabName == null || (item.m_dropPrefab != null && item.m_dropPrefab.name == matchPrefabName)))
             {
                 return item;

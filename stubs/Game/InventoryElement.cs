@@ -32,6 +32,9 @@ public partial class InventoryElement : MonoBehaviour, IPointerEnterHandler, IPo
         GameObject amount = new GameObject("amount");
         amount.transform.SetParent(transform, false);
         m_amount = amount.AddComponent<TextMeshProUGUI>();
+        GameObject binding = new GameObject("binding", typeof(RectTransform));
+        binding.transform.SetParent(transform, false);
+        binding.AddComponent<TextMeshProUGUI>();
         GameObject equiped = new GameObject("equiped");
         equiped.transform.SetParent(transform, false);
         m_equiped = equiped.AddComponent<Image>();

@@ -78,7 +78,10 @@ public partial class InventoryGui : MonoBehaviour
         m_crafting = AddPanel(transform, "Crafting");
         m_recipeListRoot = AddPanel(AddPanel(m_crafting, "RecipeList"), "Recipes");
         m_recipeDecription = AddPanel(m_crafting, "Description").gameObject.AddComponent<TextMeshProUGUI>();
-        m_craftButton = AddPanel(m_crafting, "CraftButton").gameObject.AddComponent<Button>();
+        RectTransform craftButton = AddPanel(m_crafting, "CraftButton");
+        craftButton.gameObject.AddComponent<Image>();
+        m_craftButton = craftButton.gameObject.AddComponent<Button>();
+        AddPanel(m_craftButton.transform, "Text").gameObject.AddComponent<TextMeshProUGUI>().text = "Craft";
         m_craftButton.onClick.AddListener(OnCraftPressed);
         m_craftCancelButton = AddPanel(m_crafting, "CraftCancelButton").gameObject.AddComponent<Button>();
         m_craftCancelButton.onClick.AddListener(OnCraftCancelPressed);
@@ -350,6 +353,15 @@ public partial class InventoryGui : MonoBehaviour
 
     public void UpdateRecipe(Player player, float dt)
     {
+        if (m_craftTimer >= 0f)
+        {
+            m_craftTimer += dt;
+            if (m_craftTimer >= m_craftDuration)
+            {
+                DoCrafting(player);
+                m_craftTimer = -1f;
+            }
+        }
         Recipe recipe = m_selectedRecipe.Recipe;
         if (recipe != null)
         {
@@ -368,15 +380,6 @@ public partial class InventoryGui : MonoBehaviour
             m_craftButton.interactable = false;
         }
         m_craftCancelButton.gameObject.SetActive(m_craftTimer >= 0f);
-        if (m_craftTimer >= 0f)
-        {
-            m_craftTimer += dt;
-            if (m_craftTimer >= m_craftDuration)
-            {
-                DoCrafting(player);
-                m_craftTimer = -1f;
-            }
-        }
     }
 
     public static bool SetupRequirement(Transform elementRoot, Piece.Requirement req, Player player, bool craft, int quality, int craftMultiplier)

@@ -86,7 +86,7 @@ public partial class ZInput
     }
 }
 
-/// <summary>Decides whether the local player's character takes keyboard input and moves it.</summary>
+/// <summary>Decides whether the local player's character takes keyboard input; hands it the movement keys and the mouse look.</summary>
 public partial class PlayerController : MonoBehaviour
 {
     public static float m_mouseSens = 1f;
@@ -125,12 +125,16 @@ public partial class PlayerController : MonoBehaviour
                 dir.x += 1f;
             }
         }
-        m_character.SetMoveDir(transform.rotation * dir.normalized);
+        if (TakeInput(true))
+        {
+            m_character.SetMouseLook(new Vector2(Input.GetAxis("Mouse X"), Input.GetAxis("Mouse Y")) * m_mouseSens);
+        }
+        m_character.SetControls(transform.rotation * dir.normalized, false, false, false, false, false, false, false, false, false, false, false);
     }
 
-    /// <summary>No input while a menu, the console, a text prompt or the inventory is open.</summary>
+    /// <summary>No input while a menu, the console or a text prompt is open; the player can still walk with the inventory open.</summary>
     public bool TakeInput(bool look)
     {
-        return !Console.IsVisible() && !TextInput.IsVisible() && !Menu.IsVisible() && !InventoryGui.IsVisible();
+        return !Console.IsVisible() && !TextInput.IsVisible() && !Menu.IsVisible();
     }
 }

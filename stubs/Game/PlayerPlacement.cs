@@ -135,11 +135,13 @@ public partial class Player
         }
     }
 
-    /// <summary>Casts along the eye's aim within placement reach.</summary>
+    /// <summary>Casts along the camera's aim (the eye's without a camera); the hit counts within placement reach of the eye.</summary>
     public bool PieceRayTest(out Vector3 point, out Vector3 normal, out Piece piece, out Heightmap heightmap, out Collider waterSurface, bool water)
     {
         RaycastHit hit;
-        if (m_eye != null && Physics.Raycast(m_eye.position, m_eye.forward, out hit, m_maxPlaceDistance, m_placeRayMask) && hit.collider != null)
+        Transform aim = GameCamera.instance != null ? GameCamera.instance.transform : m_eye;
+        if (m_eye != null && Physics.Raycast(aim.position, aim.forward, out hit, m_maxPlaceDistance + Vector3.Distance(aim.position, m_eye.position), m_placeRayMask)
+            && hit.collider != null && Vector3.Distance(m_eye.position, hit.point) <= m_maxPlaceDistance)
         {
             point = hit.point;
             normal = hit.normal;

@@ -7,7 +7,7 @@ using UnityEngine;
 /// Each slot keeps its item, cooked seconds and status in the ZDO. While the station is active
 /// (fire lit, or fuel left), the owner adds the ZNet time passed since s_startTime to every slot.
 /// </summary>
-public partial class CookingStation : MonoBehaviour
+public partial class CookingStation : MonoBehaviour, Hoverable
 {
     [Serializable]
     public class ItemConversion
@@ -84,6 +84,16 @@ public partial class CookingStation : MonoBehaviour
             }
             SetSlot(slot, itemName, cookedTime, status);
         }
+    }
+
+    public string GetHoverText()
+    {
+        return HoverText();
+    }
+
+    public string GetHoverName()
+    {
+        return m_name;
     }
 
     public string HoverText()

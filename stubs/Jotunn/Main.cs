@@ -1,4 +1,4 @@
-// Stand-in for the library mod the plug-in depends on (not the real library code): its plug-in entry, which hosts load first.
+// Stand-in for the library mod the plug-in depends on (not the real library code): its plug-in entry, which hosts load first; at load it starts the settings sync.
 using BepInEx;
 
 namespace Jotunn
@@ -7,5 +7,10 @@ namespace Jotunn
     public class Main : BaseUnityPlugin
     {
         public const string ModGuid = "library.mod";
+
+        private void Awake()
+        {
+            Managers.SynchronizationManager.Instance.Init();
+        }
     }
 }

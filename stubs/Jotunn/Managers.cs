@@ -34,6 +34,63 @@ namespace Jotunn.Managers
         /// process is the server.
         /// </summary>
         public bool PlayerIsAdmin => ZNet.instance == null || ZNet.instance.IsServer();
+
+        /// <summary>
+        /// The routed call by which the server sends a client its synced settings: a package of a
+        /// count, then plug-in GUID, section, key and value text per setting.
+        /// </summary>
+        public const string ConfigSyncRpc = "library.mod.ConfigSync";
+
+        private Harmony _harmony;
+        private bool _synchronized;
+
+        /// <summary>
+        /// Called by the library's plug-in at load: every network session that starts registers the
+        /// sync call and begins unsynchronized.
+        /// </summary>
+        public void Init()
+        {
+            _harmony = new Harmony(Main.ModGuid + ".sync");
+            _harmony.Patch(AccessTools.Method(typeof(ZNet), "Awake"),
+                postfix: new HarmonyMethod(AccessTools.Method(typeof(SynchronizationManager), nameof(RegisterConfigSync))));
+        }
+
+        private static void RegisterConfigSync()
+        {
+            Instance._synchronized = false;
+            ZRoutedRpc.instance.Register<ZPackage>(ConfigSyncRpc, Instance.RPC_ConfigSync);
+        }
+
+        /// <summary>
+        /// Synced settings (those tagged admin-only) of every loaded plug-in take the server's
+        /// values; then OnConfigurationSynchronized is raised, as initial for the session's first sync.
+        /// </summary>
+        private void RPC_ConfigSync(long sender, ZPackage pkg)
+        {
+            int count = pkg.ReadInt();
+            for (int i = 0; i < count; i++)
+            {
+                string guid = pkg.ReadString();
+                var definition = new BepInEx.Configuration.ConfigDefinition(pkg.ReadString(), pkg.ReadString());
+                string value = pkg.ReadString();
+                BepInEx.PluginInfo info;
+                if (!BepInEx.Bootstrap.Chainloader.PluginInfos.TryGetValue(guid, out info))
+                {
+                    continue;
+                }
+                foreach (var pair in info.Instance.Config)
+                {
+                    if (pair.Key.Equals(definition) && Array.Exists(pair.Value.Description.Tags,
+                        tag => tag is ConfigurationManagerAttributes attributes && attributes.IsAdminOnly == true))
+                    {
+                        pair.Value.SetSerializedValue(value);
+                    }
+                }
+            }
+            bool initial = !_synchronized;
+            _synchronized = true;
+            OnConfigurationSynchronized?.Invoke(this, new ConfigurationSynchronizationEventArgs(initial));
+        }
     }
 
     public class SkillManager
@@ -69,6 +126,8 @@ namespace Jotunn.Managers
                 m_increseStep = skillConfig.IncreaseStep
             };
             _skills.Add(skillDef);
+            // The skills screen names a skill by "$skill_" + its type in lower case.
+            Localization.instance.m_translations["skill_" + type.ToString().ToLower()] = skillConfig.Name ?? skillConfig.Identifier;
 
             if (_harmony == null)
             {

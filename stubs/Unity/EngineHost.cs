@@ -10,7 +10,7 @@ namespace UnityEngine
         public static float FrameSeconds { get; set; } = 0.02f;
 
         /// <summary>
-        /// One frame: Start on new scripts, FixedUpdate, Update, due Invoke timers, coroutines, LateUpdate,
+        /// One frame: Start on new scripts, FixedUpdate, trigger messages, Update, due Invoke timers, coroutines, LateUpdate,
         /// OnRenderObject per camera, OnGUI, end-of-frame coroutines, then pending Destroy calls; input "this frame" states clear.
         /// </summary>
         public static void RunFrames(int count)
@@ -35,6 +35,7 @@ namespace UnityEngine
                 }
             }
             Send("FixedUpdate");
+            Physics.SimulateTriggers();
             Send("Update");
             foreach (MonoBehaviour behaviour in Live())
             {
@@ -67,7 +68,7 @@ namespace UnityEngine
             {
                 if (o is GameObject go && !go.m_destroyed && go.transform.m_parent == null)
                 {
-                    go.DestroyNow();
+                    go.DestroyImmediateInternal();
                 }
             }
             Object.s_pendingDestroy.Clear();

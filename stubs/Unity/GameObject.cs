@@ -211,12 +211,6 @@ namespace UnityEngine
             return null;
         }
 
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
-
         public T[] GetComponents<T>()
         {
             List<T> result = new List<T>();
@@ -269,24 +263,6 @@ namespace UnityEngine
             return default(T);
         }
 
-        public T[] GetComponentsInParent<T>()
-        {
-            return GetComponentsInParent<T>(false);
-        }
-
-        public T[] GetComponentsInParent<T>(bool includeInactive)
-        {
-            List<T> result = new List<T>();
-            for (Transform current = m_transform; current != null; current = current.m_parent)
-            {
-                if (includeInactive || current.m_gameObject.activeInHierarchy)
-                {
-                    current.m_gameObject.CollectOwn(result);
-                }
-            }
-            return result.ToArray();
-        }
-
         private void CollectOwn<T>(List<T> result)
         {
             foreach (Component component in m_components)
@@ -311,19 +287,7 @@ namespace UnityEngine
             }
         }
 
-        public static GameObject Find(string name)
-        {
-            foreach (GameObject go in FindObjectsByType<GameObject>(FindObjectsSortMode.None))
-            {
-                if (go.name == name)
-                {
-                    return go;
-                }
-            }
-            return null;
-        }
-
-        internal override void DestroyNow()
+        internal override void DestroyImmediateInternal()
         {
             if (m_destroyed)
             {
@@ -335,7 +299,7 @@ namespace UnityEngine
             }
             foreach (Transform child in m_transform.m_children.ToArray())
             {
-                child.m_gameObject.DestroyNow();
+                child.m_gameObject.DestroyImmediateInternal();
             }
             foreach (Component component in m_components.ToArray())
             {
@@ -396,7 +360,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() { return m_gameObject.GetComponent<T>(); }
         public Component GetComponent(Type type) { return m_gameObject.GetComponent(type); }
-        public bool TryGetComponent<T>(out T component) { return m_gameObject.TryGetComponent(out component); }
         public T[] GetComponents<T>() { return m_gameObject.GetComponents<T>(); }
         public T GetComponentInChildren<T>() { return m_gameObject.GetComponentInChildren<T>(); }
         public T GetComponentInChildren<T>(bool includeInactive) { return m_gameObject.GetComponentInChildren<T>(includeInactive); }
@@ -404,10 +367,8 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool includeInactive) { return m_gameObject.GetComponentsInChildren<T>(includeInactive); }
         public T GetComponentInParent<T>() { return m_gameObject.GetComponentInParent<T>(); }
         public T GetComponentInParent<T>(bool includeInactive) { return m_gameObject.GetComponentInParent<T>(includeInactive); }
-        public T[] GetComponentsInParent<T>() { return m_gameObject.GetComponentsInParent<T>(); }
-        public T[] GetComponentsInParent<T>(bool includeInactive) { return m_gameObject.GetComponentsInParent<T>(includeInactive); }
 
-        internal override void DestroyNow()
+        internal override void DestroyImmediateInternal()
         {
             if (m_destroyed || this is Transform)
             {
@@ -455,9 +416,5 @@ namespace UnityEngine
             }
         }
 
-        public bool isActiveAndEnabled
-        {
-            get { return m_enabled && m_gameObject != null && m_gameObject.activeInHierarchy; }
-        }
     }
 }

@@ -84,6 +84,31 @@ namespace UnityEngine
             return true;
         }
 
+        /// <summary>Calls a one-argument message (such as OnTriggerStay(Collider)) if the class has it; an exception is logged.</summary>
+        internal void SendEngineMessage(string name, object argument)
+        {
+            for (Type t = GetType(); t != null && t != typeof(MonoBehaviour); t = t.BaseType)
+            {
+                foreach (MethodInfo method in t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    ParameterInfo[] parameters = method.GetParameters();
+                    if (method.Name != name || parameters.Length != 1 || !parameters[0].ParameterType.IsInstanceOfType(argument))
+                    {
+                        continue;
+                    }
+                    try
+                    {
+                        method.Invoke(this, new[] { argument });
+                    }
+                    catch (TargetInvocationException exception)
+                    {
+                        Debug.LogException(exception.InnerException ?? exception);
+                    }
+                    return;
+                }
+            }
+        }
+
         internal void AwakeAndEnable()
         {
             if (!m_awoken)
@@ -191,16 +216,6 @@ namespace UnityEngine
             m_invokes.RemoveAll(entry => entry.methodName == methodName);
         }
 
-        public bool IsInvoking()
-        {
-            return m_invokes.Count > 0;
-        }
-
-        public bool IsInvoking(string methodName)
-        {
-            return m_invokes.Exists(entry => entry.methodName == methodName);
-        }
-
         /// <summary>Runs the Invoke timers that are due (once per frame).</summary>
         internal void RunDueInvokes()
         {
@@ -223,11 +238,7 @@ namespace UnityEngine
         }
     }
 
-    public class YieldInstruction
-    {
-    }
-
-    public sealed class WaitForSeconds : YieldInstruction
+    public sealed class WaitForSeconds
     {
         internal float m_Seconds;
 
@@ -237,11 +248,11 @@ namespace UnityEngine
         }
     }
 
-    public sealed class WaitForEndOfFrame : YieldInstruction
+    public sealed class WaitForEndOfFrame
     {
     }
 
-    public sealed class Coroutine : YieldInstruction
+    public sealed class Coroutine
     {
         internal readonly MonoBehaviour m_owner;
         internal readonly Stack<IEnumerator> m_stack = new Stack<IEnumerator>();

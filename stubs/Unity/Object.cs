@@ -131,7 +131,7 @@ namespace UnityEngine
         {
             if (!IsNull(obj))
             {
-                obj.DestroyNow();
+                obj.DestroyImmediateInternal();
             }
         }
 
@@ -144,7 +144,7 @@ namespace UnityEngine
         }
 
         /// <summary>Runs the destruction; components and game objects override it.</summary>
-        internal virtual void DestroyNow()
+        internal virtual void DestroyImmediateInternal()
         {
             MarkDestroyed();
         }
@@ -175,7 +175,7 @@ namespace UnityEngine
             {
                 if (!IsNull(entry.Key))
                 {
-                    entry.Key.DestroyNow();
+                    entry.Key.DestroyImmediateInternal();
                 }
             }
         }
@@ -198,12 +198,6 @@ namespace UnityEngine
         public static T[] FindObjectsOfType<T>() where T : Object
         {
             return FindObjectsByType<T>(FindObjectsSortMode.None);
-        }
-
-        public static T FindObjectOfType<T>() where T : Object
-        {
-            T[] all = FindObjectsByType<T>(FindObjectsSortMode.None);
-            return all.Length > 0 ? all[0] : null;
         }
 
         /// <summary>Live scene objects: game objects and components that are active (or any when includeInactive).</summary>
@@ -426,7 +420,9 @@ namespace UnityEngine
             }
             if (!type.IsValueType && type.IsDefined(typeof(SerializableAttribute), false) && !(type.Namespace ?? "").StartsWith("System"))
             {
-                object copy = Activator.CreateInstance(type, true);
+                object copy = type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null
+                    ? Activator.CreateInstance(type, true)
+                    : FormatterServices.GetUninitializedObject(type);
                 CopyFields(value, copy, map);
                 return copy;
             }

@@ -1,4 +1,4 @@
-// Stand-in for the engine's physics (not the real engine code): colliders as world boxes/spheres/capsules, plain queries over the live colliders, rigidbodies.
+// Stand-in for the engine's physics (not the real engine code): colliders (box, capsule) queried by their world bounds, plain queries over the live colliders, rigidbodies.
 using System;
 using System.Collections.Generic;
 
@@ -23,11 +23,6 @@ namespace UnityEngine
         public static int NameToLayer(string layerName)
         {
             return string.IsNullOrEmpty(layerName) ? -1 : Array.IndexOf(s_names, layerName);
-        }
-
-        public static string LayerToName(int layer)
-        {
-            return layer >= 0 && layer < s_names.Length ? s_names[layer] : "";
         }
 
         public static int GetMask(params string[] layerNames)
@@ -99,14 +94,6 @@ namespace UnityEngine
         public override Bounds bounds { get { return LocalBox(center, size); } }
     }
 
-    public partial class SphereCollider : Collider
-    {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-
-        public override Bounds bounds { get { return LocalBox(center, Vector3.one * (radius * 2f)); } }
-    }
-
     public partial class CapsuleCollider : Collider
     {
         public Vector3 center { get; set; }
@@ -129,12 +116,9 @@ namespace UnityEngine
     public partial class Rigidbody : Component
     {
         public Vector3 linearVelocity { get; set; }
-        public Vector3 velocity { get { return linearVelocity; } set { linearVelocity = value; } }
         public Vector3 angularVelocity { get; set; }
         public Vector3 centerOfMass { get; set; }
-        public float mass { get; set; } = 1f;
         public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
         public bool detectCollisions { get; set; } = true;
 
         public Vector3 position
@@ -181,6 +165,39 @@ namespace UnityEngine
                 }
             }
             return count;
+        }
+
+        /// <summary>
+        /// The trigger part of a physics step: the running scripts on each enabled trigger collider get
+        /// OnTriggerStay(other) for every other enabled collider whose bounds overlap it.
+        /// </summary>
+        internal static void SimulateTriggers()
+        {
+            List<Collider> colliders = LiveColliders(~0);
+            foreach (Collider trigger in colliders)
+            {
+                if (!trigger.isTrigger || !trigger.gameObject.activeInHierarchy)
+                {
+                    continue;
+                }
+                Bounds a = trigger.bounds;
+                foreach (Collider other in colliders)
+                {
+                    Bounds b = other.bounds;
+                    if (other.gameObject == trigger.gameObject || !other.gameObject.activeInHierarchy
+                        || a.min.x > b.max.x || a.max.x < b.min.x || a.min.y > b.max.y || a.max.y < b.min.y || a.min.z > b.max.z || a.max.z < b.min.z)
+                    {
+                        continue;
+                    }
+                    foreach (MonoBehaviour behaviour in trigger.GetComponents<MonoBehaviour>())
+                    {
+                        if (behaviour.m_started && behaviour.m_enabledState && !behaviour.m_destroyed)
+                        {
+                            behaviour.SendEngineMessage("OnTriggerStay", other);
+                        }
+                    }
+                }
+            }
         }
 
         /// <summary>Transforms are always in sync here.</summary>

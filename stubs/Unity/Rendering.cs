@@ -70,17 +70,10 @@ namespace UnityEngine
     {
         private static Texture2D s_white;
 
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true)
-        {
-        }
-
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             Allocate(width, height);
-            format = textureFormat;
         }
-
-        public TextureFormat format { get; private set; }
 
         /// <summary>A 4x4 white texture, made once.</summary>
         public static Texture2D whiteTexture
@@ -89,7 +82,7 @@ namespace UnityEngine
             {
                 if (s_white == null)
                 {
-                    s_white = new Texture2D(4, 4);
+                    s_white = new Texture2D(4, 4, TextureFormat.RGBA32, false);
                     s_white.name = "UnityWhite";
                     for (int i = 0; i < s_white.m_pixels.Length; i++)
                     {
@@ -121,16 +114,6 @@ namespace UnityEngine
             {
                 m_pixels[i] = colors[i];
             }
-        }
-
-        public Color[] GetPixels()
-        {
-            Color[] result = new Color[m_pixels.Length];
-            for (int i = 0; i < result.Length; i++)
-            {
-                result[i] = m_pixels[i];
-            }
-            return result;
         }
 
         public void SetPixels32(Color32[] colors)
@@ -215,8 +198,6 @@ namespace UnityEngine
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot)
         {
@@ -228,9 +209,7 @@ namespace UnityEngine
             return new Sprite
             {
                 texture = texture,
-                rect = rect,
-                pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height),
-                pixelsPerUnit = pixelsPerUnit
+                rect = rect
             };
         }
     }
@@ -275,14 +254,8 @@ namespace UnityEngine
 
         public Color color
         {
-            get { return GetColor("_Color"); }
-            set { SetColor("_Color", value); }
-        }
-
-        public Texture mainTexture
-        {
-            get { return GetTexture("_MainTex"); }
-            set { SetTexture("_MainTex", value); }
+            get { return m_properties.TryGetValue("_Color", out object v) && v is Color c ? c : Color.clear; }
+            set { m_properties["_Color"] = value; }
         }
 
         public bool HasProperty(string name) { return m_properties.ContainsKey(name); }
@@ -290,8 +263,6 @@ namespace UnityEngine
         public int GetInt(string name) { return m_properties.TryGetValue(name, out object v) && v is int i ? i : 0; }
         public void SetFloat(string name, float value) { m_properties[name] = value; }
         public float GetFloat(string name) { return m_properties.TryGetValue(name, out object v) && v is float f ? f : 0f; }
-        public void SetColor(string name, Color value) { m_properties[name] = value; }
-        public Color GetColor(string name) { return m_properties.TryGetValue(name, out object v) && v is Color c ? c : Color.clear; }
         public void SetTexture(string name, Texture value) { m_properties[name] = value; }
         public Texture GetTexture(string name) { return m_properties.TryGetValue(name, out object v) ? v as Texture : null; }
 
@@ -312,14 +283,6 @@ namespace UnityEngine
 
     public struct BoneWeight
     {
-        public int boneIndex0;
-        public int boneIndex1;
-        public int boneIndex2;
-        public int boneIndex3;
-        public float weight0;
-        public float weight1;
-        public float weight2;
-        public float weight3;
     }
 
     /// <summary>Vertex channels and triangle lists per sub-mesh.</summary>
@@ -505,7 +468,6 @@ namespace UnityEngine
         }
 
         public CameraType cameraType { get; set; } = CameraType.Game;
-        public float fieldOfView { get; set; } = 60f;
     }
 
     /// <summary>Immediate-mode drawing; the lines drawn in a frame are kept so a host can read them.</summary>

@@ -13,14 +13,13 @@ namespace UnityEngine
         public static float unscaledDeltaTime { get; internal set; }
         public static float realtimeSinceStartup { get; internal set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
 
         internal static void Advance(float seconds)
         {
             frameCount++;
             unscaledDeltaTime = seconds;
-            deltaTime = seconds * timeScale;
+            deltaTime = seconds;
             time += deltaTime;
             unscaledTime += seconds;
             realtimeSinceStartup += seconds;
@@ -62,7 +61,6 @@ namespace UnityEngine
         {
             return s_values.TryGetValue(key, out object value) && value is float f ? f : defaultValue;
         }
-        public static void DeleteKey(string key) { s_values.Remove(key); }
         public static void Save() { }
     }
 

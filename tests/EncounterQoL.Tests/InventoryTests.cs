@@ -1,0 +1,192 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using BepInEx.Bootstrap;
+using EncounterQoL.Core;
+using HarmonyLib;
+using UnityEngine;
+
+namespace EncounterQoL.Tests
+{
+    /// <summary>
+    /// A small world for the inventory tests: the network session, the item database, the message
+    /// display, the inventory screen and a local player at the origin. Dispose destroys everything
+    /// it made and resets the statics it set.
+    /// </summary>
+    internal sealed class InventoryScene : IDisposable
+    {
+        private readonly List<GameObject> _made = new List<GameObject>();
+        public readonly ObjectDB Db;
+        public readonly MessageHud Hud;
+        public readonly InventoryGui Gui;
+        public readonly Player Player;
+
+        public InventoryScene()
+        {
+            // One frame with no world first, so the plug-in sees the last test's world session end.
+            EngineHost.RunFrames(1);
+            Add("ZNet", Vector3.zero, true).AddComponent<ZNet>();
+            Db = Add("ObjectDB", Vector3.zero, true).AddComponent<ObjectDB>();
+            Hud = Add("MessageHud", Vector3.zero, true).AddComponent<MessageHud>();
+            Gui = Add("InventoryGui", Vector3.zero, true).AddComponent<InventoryGui>();
+            GameObject go = Add("Player", Vector3.zero, false);
+            go.AddComponent<ZNetView>();
+            Player = go.AddComponent<Player>();
+            // This character has seen the plug-in's welcome window, so it does not take the keys.
+            Player.m_customData["EncounterQoL.WelcomeDismissed"] = "true";
+            go.SetActive(true);
+            Player.SetLocalPlayer();
+        }
+
+        public Inventory Bag
+        {
+            get { return Player.GetInventory(); }
+        }
+
+        public string LastMessage
+        {
+            get { return Hud.m_messages.LastOrDefault(); }
+        }
+
+        public GameObject Add(string name, Vector3 position, bool active)
+        {
+            GameObject go = new GameObject(name);
+            go.SetActive(active);
+            go.transform.position = position;
+            _made.Add(go);
+            return go;
+        }
+
+        /// <summary>An item prefab (kept inactive, outside the world), registered in the database.</summary>
+        public ItemDrop Item(string prefabName, ItemDrop.ItemData.ItemType type, int maxStack = 1)
+        {
+            ItemDrop drop = Add(prefabName, new Vector3(0f, -1000f, 0f), false).AddComponent<ItemDrop>();
+            drop.m_itemData.m_shared.m_name = "$item_" + prefabName.ToLowerInvariant();
+            drop.m_itemData.m_shared.m_itemType = type;
+            drop.m_itemData.m_shared.m_maxStackSize = maxStack;
+            drop.m_itemData.m_shared.m_icons = new[] { Sprite.Create(Texture2D.whiteTexture, new Rect(0f, 0f, 4f, 4f), Vector2.zero) };
+            drop.m_itemData.m_dropPrefab = drop.gameObject;
+            Db.m_items.Add(drop.gameObject);
+            Db.UpdateRegisters();
+            return drop;
+        }
+
+        /// <summary>Puts a stack of the prefab's item into the inventory at the given cell.</summary>
+        public static ItemDrop.ItemData Put(Inventory inventory, ItemDrop prefab, int amount, int x, int y)
+        {
+            ItemDrop.ItemData item = prefab.m_itemData.Clone();
+            item.m_stack = amount;
+            inventory.AddItem(item, amount, x, y, false);
+            return inventory.GetItemAt(x, y);
+        }
+
+        public Container Chest(Vector3 position)
+        {
+            GameObject go = Add("piece_chest_wood", position, false);
+            go.AddComponent<ZNetView>();
+            Container chest = go.AddComponent<Container>();
+            chest.m_width = 5;
+            chest.m_height = 2;
+            go.SetActive(true);
+            return chest;
+        }
+
+        /// <summary>Tab opens the inventory screen.</summary>
+        public void OpenInventory()
+        {
+            Input.PressKey(KeyCode.Tab);
+            EngineHost.RunFrames(1);
+        }
+
+        public static InventoryElement Cell(InventoryGrid grid, int x, int y)
+        {
+            return grid.m_elements.First(e => e.Position.x == x && e.Position.y == y);
+        }
+
+        /// <summary>A left click on a cell of the grid, as the pointer makes it.</summary>
+        public static void Click(InventoryGrid grid, int x, int y)
+        {
+            Cell(grid, x, y).m_button.OnPointerClick(null);
+        }
+
+        /// <summary>Holds the modifiers and presses the key for one frame.</summary>
+        public static void Press(KeyCode key, params KeyCode[] held)
+        {
+            foreach (KeyCode modifier in held)
+            {
+                Input.SetKey(modifier, true);
+            }
+            Input.PressKey(key);
+            EngineHost.RunFrames(1);
+            foreach (KeyCode modifier in held)
+            {
+                Input.SetKey(modifier, false);
+            }
+            EngineHost.RunFrames(1);
+        }
+
+        /// <summary>
+        /// A chest that another peer owns and has open, as this process sees it once the owner
+        /// granted the local player's request to open it.
+        /// </summary>
+        public Container ChestOpenedFromOwner(long owner)
+        {
+            Container chest = Chest(new Vector3(2f, 0f, 0f));
+            chest.m_nview.GetZDO().SetOwner(owner);
+            chest.m_nview.GetZDO().Set(ZDOVars.s_inUse, 1);
+            chest.RPC_OpenResponse(owner, true);
+            return chest;
+        }
+
+        /// <summary>
+        /// Plays the chest owner's part: every chest request sent to the owner is handled as that
+        /// peer, and its answer is delivered back here.
+        /// </summary>
+        public static void AnswerAsOwner(long owner)
+        {
+            ZRoutedRpc rpc = ZRoutedRpc.instance;
+            long self = ZNet.GetUID();
+            foreach (ZRoutedRpc.RoutedRPCData request in rpc.m_sent.Where(c => c.m_methodName == "MUC_ItemRequest" && c.m_targetPeerID == owner).ToList())
+            {
+                rpc.m_sent.Remove(request);
+                ZDOMan.SetSessionID(owner);
+                try
+                {
+                    rpc.HandleRoutedRPC(self, request.m_methodName, request.m_parameters);
+                }
+                finally
+                {
+                    ZDOMan.SetSessionID(self);
+                }
+                ZRoutedRpc.RoutedRPCData answer = rpc.m_sent.Last(c => c.m_methodName == "MUC_ItemResponse");
+                rpc.m_sent.Remove(answer);
+                rpc.HandleRoutedRPC(owner, answer.m_methodName, answer.m_parameters);
+            }
+        }
+
+        /// <summary>The plug-in's own running module of that name.</summary>
+        public static IQoLModule PluginModule(string name)
+        {
+            object plugin = Chainloader.PluginInfos[Plugin.PluginGuid].Instance;
+            ModuleManager manager = Traverse.Create(plugin).Field<ModuleManager>("_modules").Value;
+            return Traverse.Create(manager).Field<List<IQoLModule>>("_modules").Value.Single(m => m.Name == name);
+        }
+
+        public void Dispose()
+        {
+            // The player closes the inventory first, as that drops whatever a screen left armed.
+            Gui.Hide();
+            for (int i = _made.Count - 1; i >= 0; i--)
+            {
+                if (_made[i] != null)
+                {
+                    UnityEngine.Object.DestroyImmediate(_made[i]);
+                }
+            }
+            MultiUserChest.ContainerHandler.Clear();
+            ObjectDB.instance = null;
+            Player.m_localPlayer = null;
+            Input.ResetInputAxes();
+        }
+    }
+}

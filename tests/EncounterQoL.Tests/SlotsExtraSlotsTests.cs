@@ -1,0 +1,401 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using BepInEx.Bootstrap;
+using BepInEx.Configuration;
+using TMPro;
+using UnityEngine;
+using Xunit;
+
+namespace EncounterQoL.Tests
+{
+    /// <summary>
+    /// A local player (8 x 4 bag) for the slot tests, with the inventory screen and the HUD (its
+    /// root and hotbar) made on demand. With the default layout the bag shows 5 rows and special
+    /// cell i sits at (i % 8, 5 + i / 8). Dispose destroys what it made, resets the statics and
+    /// puts changed settings back.
+    /// </summary>
+    internal sealed class SlotsScene : IDisposable
+    {
+        private readonly List<GameObject> _made = new List<GameObject>();
+        private readonly Dictionary<ConfigEntryBase, object> _settings = new Dictionary<ConfigEntryBase, object>();
+        public readonly Player Player;
+        public InventoryGui Gui;
+        public Hud Hud;
+        public HotkeyBar Bar;
+
+        public SlotsScene()
+        {
+            GameObject go = Add("Player");
+            Player = go.AddComponent<Player>();
+            go.SetActive(true);
+            Player.SetLocalPlayer();
+        }
+
+        public Inventory Bag
+        {
+            get { return Player.GetInventory(); }
+        }
+
+        /// <summary>An inactive object; components added to it wake when it is activated.</summary>
+        public GameObject Add(string name)
+        {
+            GameObject go = new GameObject(name);
+            go.SetActive(false);
+            _made.Add(go);
+            return go;
+        }
+
+        public void Track(GameObject go)
+        {
+            _made.Add(go);
+        }
+
+        public static ItemDrop.ItemData Item(string name, ItemDrop.ItemData.ItemType type, int stack = 1, int maxStack = 1)
+        {
+            ItemDrop.ItemData item = new ItemDrop.ItemData();
+            item.m_shared.m_name = "$item_" + name;
+            item.m_shared.m_itemType = type;
+            item.m_shared.m_maxStackSize = maxStack;
+            item.m_shared.m_equipDuration = 0f;
+            item.m_shared.m_icons = new[] { Sprite.Create(Texture2D.whiteTexture, new Rect(0f, 0f, 4f, 4f), Vector2.zero) };
+            item.m_stack = stack;
+            return item;
+        }
+
+        /// <summary>Places the item at a cell of the bag and returns the bag's copy.</summary>
+        public ItemDrop.ItemData Put(ItemDrop.ItemData item, int x, int y)
+        {
+            Assert.True(Bag.AddItem(item, item.m_stack, x, y, false));
+            return Bag.GetItemAt(x, y);
+        }
+
+        /// <summary>The cell of special index i, as (x, y).</summary>
+        public static (int, int) Special(int index)
+        {
+            return (index % 8, 5 + index / 8);
+        }
+
+        public static (int, int) Cell(ItemDrop.ItemData item)
+        {
+            return (item.m_gridPos.x, item.m_gridPos.y);
+        }
+
+        /// <summary>The player picks up the item lying in front of them.</summary>
+        public void PickUp(ItemDrop.ItemData item)
+        {
+            GameObject go = Add("drop");
+            ItemDrop drop = go.AddComponent<ItemDrop>();
+            drop.m_itemData = item;
+            go.SetActive(true);
+            drop.Interact(Player, false, false);
+        }
+
+        /// <summary>Makes the inventory screen and opens it with Tab.</summary>
+        public InventoryGui OpenInventory()
+        {
+            GameObject go = Add("InventoryGui");
+            Gui = go.AddComponent<InventoryGui>();
+            go.SetActive(true);
+            Input.PressKey(KeyCode.Tab);
+            EngineHost.RunFrames(1);
+            Assert.True(InventoryGui.IsVisible());
+            return Gui;
+        }
+
+        /// <summary>A left click on a cell of the player grid.</summary>
+        public void Click((int x, int y) cell)
+        {
+            Gui.m_playerGrid.m_elements.First(e => e.Position.x == cell.x && e.Position.y == cell.y).m_button.OnPointerClick(null);
+        }
+
+        /// <summary>Holds the modifiers and presses the key for one frame, then lets go.</summary>
+        public static void Press(KeyCode key, params KeyCode[] held)
+        {
+            foreach (KeyCode modifier in held)
+            {
+                Input.SetKey(modifier, true);
+            }
+            Input.PressKey(key);
+            EngineHost.RunFrames(1);
+            foreach (KeyCode modifier in held)
+            {
+                Input.SetKey(modifier, false);
+            }
+            EngineHost.RunFrames(1);
+        }
+
+        /// <summary>The HUD: a 1920 x 1080 root (measured from its bottom-left corner) and the hotbar.</summary>
+        public Hud StartHud()
+        {
+            GameObject bar = Add("ActionBar");
+            Bar = bar.AddComponent<HotkeyBar>();
+            bar.SetActive(true);
+            _made.Add(Bar.m_elementPrefab);
+            GameObject go = Add("Hud");
+            Hud = go.AddComponent<Hud>();
+            RectTransform root = new GameObject("HudRoot", typeof(RectTransform)).GetComponent<RectTransform>();
+            _made.Add(root.gameObject);
+            root.pivot = Vector2.zero;
+            root.sizeDelta = new Vector2(1920f, 1080f);
+            Hud.m_rootObject = root.gameObject;
+            Hud.m_actionBarRoot = bar;
+            go.SetActive(true);
+            EngineHost.RunFrames(1);
+            return Hud;
+        }
+
+        public static string Text(Transform root, string path)
+        {
+            Transform found = root.Find(path);
+            return found != null && found.gameObject.activeInHierarchy ? found.GetComponent<TMP_Text>().text : null;
+        }
+
+        /// <summary>A setting of the plug-in; its value is put back on Dispose.</summary>
+        public ConfigEntry<T> Setting<T>(string section, string key)
+        {
+            ConfigFile config = Chainloader.PluginInfos["com.taltavia.encounterqol"].Instance.Config;
+            ConfigEntryBase entry = config.First(pair => pair.Key.Section == section && pair.Key.Key == key).Value;
+            if (!_settings.ContainsKey(entry))
+            {
+                _settings[entry] = entry.BoxedValue;
+            }
+            return (ConfigEntry<T>)entry;
+        }
+
+        public void Dispose()
+        {
+            for (int i = _made.Count - 1; i >= 0; i--)
+            {
+                if (_made[i] != null)
+                {
+                    UnityEngine.Object.DestroyImmediate(_made[i]);
+                }
+            }
+            Player.m_localPlayer = null;
+            Input.ResetInputAxes();
+            // With the player gone the layout settings are only recorded, nothing migrates.
+            foreach (KeyValuePair<ConfigEntryBase, object> setting in _settings)
+            {
+                setting.Key.BoxedValue = setting.Value;
+            }
+        }
+    }
+
+    [Collection("Plugin")]
+    public sealed class SlotsExtraSlotsTests : IDisposable
+    {
+        private readonly SlotsScene _scene = new SlotsScene();
+        private readonly PluginFixture _plugin;
+
+        public SlotsExtraSlotsTests(PluginFixture plugin)
+        {
+            _plugin = plugin;
+        }
+
+        public void Dispose()
+        {
+            _scene.Dispose();
+        }
+
+        [Fact]
+        public void PickedUpHelmetGoesToTheBagAndMovesToTheHeadCellWhenWorn()
+        {
+            _scene.PickUp(SlotsScene.Item("helmet", ItemDrop.ItemData.ItemType.Helmet));
+            ItemDrop.ItemData helmet = _scene.Bag.GetAllItems().Single();
+            // Armour fills the bag from its last visible row up.
+            Assert.Equal((0, 4), SlotsScene.Cell(helmet));
+
+            _scene.Player.UseItem(_scene.Bag, helmet, true);
+
+            Assert.Same(helmet, _scene.Player.m_helmetItem);
+            Assert.Equal(SlotsScene.Special(18), SlotsScene.Cell(helmet));
+        }
+
+        [Fact]
+        public void PickupsStackIntoTheAmmoCellFirstAndWeaponsGoToTheHotbarRow()
+        {
+            ItemDrop.ItemData bagArrows = _scene.Put(SlotsScene.Item("arrow", ItemDrop.ItemData.ItemType.Ammo, 10, 100), 0, 1);
+            (int x, int y) ammo = SlotsScene.Special(8);
+            ItemDrop.ItemData cellArrows = _scene.Put(SlotsScene.Item("arrow", ItemDrop.ItemData.ItemType.Ammo, 10, 100), ammo.x, ammo.y);
+
+            _scene.PickUp(SlotsScene.Item("arrow", ItemDrop.ItemData.ItemType.Ammo, 5, 100));
+            _scene.PickUp(SlotsScene.Item("axe", ItemDrop.ItemData.ItemType.Tool));
+
+            Assert.Equal(15, cellArrows.m_stack);
+            Assert.Equal(10, bagArrows.m_stack);
+            Assert.Equal((0, 0), SlotsScene.Cell(_scene.Bag.GetAllItems().Single(i => i.m_shared.m_name == "$item_axe")));
+        }
+
+        [Fact]
+        public void GridRefusesAnItemOnACellOfAnotherKindAndUnequipsWhatLeavesAnEquipmentCell()
+        {
+            ItemDrop.ItemData wood = _scene.Put(SlotsScene.Item("wood", ItemDrop.ItemData.ItemType.Material), 0, 1);
+            ItemDrop.ItemData helmet = _scene.Put(SlotsScene.Item("helmet", ItemDrop.ItemData.ItemType.Helmet), 1, 1);
+            _scene.Player.EquipItem(helmet);
+            _scene.OpenInventory();
+
+            _scene.Click((0, 1));
+            _scene.Click(SlotsScene.Special(8));
+            Assert.Equal((0, 1), SlotsScene.Cell(wood));
+
+            _scene.Gui.SetupDragItem(null, null, 1);
+            _scene.Click(SlotsScene.Special(18));
+            _scene.Click((3, 2));
+            Assert.Equal((3, 2), SlotsScene.Cell(helmet));
+            Assert.Null(_scene.Player.m_helmetItem);
+            Assert.False(helmet.m_equipped);
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void FewerAmmoSlotsMoveTheDisplacedArrowsOrAreRefusedWhenNothingIsFree(bool bagFull)
+        {
+            (int x, int y) third = SlotsScene.Special(9);
+            ItemDrop.ItemData arrows = _scene.Put(SlotsScene.Item("arrow", ItemDrop.ItemData.ItemType.Ammo, 10, 100), third.x, third.y);
+            if (bagFull)
+            {
+                // Every cell an evicted item may take: the 5 visible rows, the quick cells and the first ammo cell.
+                for (int y = 0; y < 5; y++)
+                {
+                    for (int x = 0; x < 8; x++)
+                    {
+                        _scene.Put(SlotsScene.Item("stone", ItemDrop.ItemData.ItemType.Material), x, y);
+                    }
+                }
+                for (int i = 0; i < 6; i++)
+                {
+                    _scene.Put(SlotsScene.Item("stone", ItemDrop.ItemData.ItemType.Material), i, 5);
+                }
+                _scene.Put(SlotsScene.Item("arrow", ItemDrop.ItemData.ItemType.Ammo, 1, 100), SlotsScene.Special(8).Item1, SlotsScene.Special(8).Item2);
+            }
+            ConfigEntry<int> setting = _scene.Setting<int>("Extra Slots - Layout", "Ammo Slot Count");
+            int logStart = _plugin.Log.Count;
+
+            setting.Value = 1;
+
+            // Taken out of the shared log, which the start-up test reads for warnings.
+            string[] logged = _plugin.Log.Skip(logStart).Select(e => e.Data.ToString()).ToArray();
+            _plugin.Log.RemoveRange(logStart, logged.Length);
+            if (bagFull)
+            {
+                Assert.Contains("Ammo Slot count reduction refused: no safe location for every removed slot item.", logged);
+                Assert.Equal(3, setting.Value);
+                Assert.Equal(third, SlotsScene.Cell(arrows));
+            }
+            else
+            {
+                Assert.Equal(1, setting.Value);
+                Assert.Equal((0, 0), SlotsScene.Cell(arrows));
+            }
+        }
+
+        [Fact]
+        public void HotkeysUseTheQuickCellEatFromTheFoodCellAndEquipFromTheAmmoCell()
+        {
+            ItemDrop.ItemData berries = SlotsScene.Item("berries", ItemDrop.ItemData.ItemType.Consumable, 3, 20);
+            berries.m_shared.m_food = 10f;
+            berries.m_shared.m_foodBurnTime = 600f;
+            ItemDrop.ItemData mushroom = SlotsScene.Item("mushroom", ItemDrop.ItemData.ItemType.Consumable, 3, 20);
+            mushroom.m_shared.m_food = 15f;
+            mushroom.m_shared.m_foodBurnTime = 600f;
+            (int x, int y) quick = SlotsScene.Special(0);
+            (int x, int y) food = SlotsScene.Special(11);
+            (int x, int y) ammo = SlotsScene.Special(8);
+            berries = _scene.Put(berries, quick.x, quick.y);
+            mushroom = _scene.Put(mushroom, food.x, food.y);
+            ItemDrop.ItemData arrows = _scene.Put(SlotsScene.Item("arrow", ItemDrop.ItemData.ItemType.Ammo, 10, 100), ammo.x, ammo.y);
+            _scene.StartHud();
+
+            SlotsScene.Press(KeyCode.Alpha1, KeyCode.LeftAlt);
+            SlotsScene.Press(KeyCode.Keypad1);
+            SlotsScene.Press(KeyCode.Keypad4);
+
+            Assert.Equal(new[] { "$item_berries", "$item_mushroom" }, _scene.Player.m_foods.Select(f => f.m_item.m_shared.m_name));
+            Assert.Equal(2, berries.m_stack);
+            Assert.Equal(2, mushroom.m_stack);
+            Assert.Same(arrows, _scene.Player.m_ammoItem);
+        }
+
+        [Fact]
+        public void ASecondUtilityIsWornInAnExtraCellAndCountsForWeightAndSet()
+        {
+            ItemDrop.ItemData belt = SlotsScene.Item("belt", ItemDrop.ItemData.ItemType.Utility);
+            ItemDrop.ItemData ring = SlotsScene.Item("ring", ItemDrop.ItemData.ItemType.Utility);
+            belt.m_shared.m_weight = 2f;
+            ring.m_shared.m_weight = 3f;
+            belt.m_shared.m_setName = "rune";
+            ring.m_shared.m_setName = "rune";
+            belt = _scene.Put(belt, 0, 1);
+            ring = _scene.Put(ring, 1, 1);
+
+            _scene.Player.UseItem(_scene.Bag, belt, true);
+            _scene.Player.UseItem(_scene.Bag, ring, true);
+
+            Assert.Equal(SlotsScene.Special(22), SlotsScene.Cell(belt));
+            Assert.Equal(SlotsScene.Special(14), SlotsScene.Cell(ring));
+            Assert.Same(belt, _scene.Player.m_utilityItem);
+            Assert.True(_scene.Player.IsItemEquiped(ring));
+            Assert.Equal(5f, _scene.Player.GetEquipmentWeight());
+            Assert.Equal(2, _scene.Player.GetSetCount("rune"));
+        }
+
+        [Fact]
+        public void WornItemsAreWornAgainAfterTakingAllFromTheGrave()
+        {
+            ZDOMan.SetSessionID(1L);
+            GameObject net = _scene.Add("ZNet");
+            net.AddComponent<ZNet>();
+            net.AddComponent<ZNetScene>();
+            net.SetActive(true);
+            GameObject prefabs = _scene.Add("Prefabs");
+            GameObject grave = new GameObject("Player_tombstone", typeof(ZNetView), typeof(Container), typeof(TombStone));
+            grave.transform.SetParent(prefabs.transform, false);
+            _scene.Player.m_tombstone = grave;
+            _scene.Player.EquipItem(_scene.Put(SlotsScene.Item("helmet", ItemDrop.ItemData.ItemType.Helmet), 1, 1));
+            _scene.Player.EquipItem(_scene.Put(SlotsScene.Item("axe", ItemDrop.ItemData.ItemType.Tool), 0, 0));
+            _scene.Put(SlotsScene.Item("wood", ItemDrop.ItemData.ItemType.Material), 2, 2);
+
+            _scene.Player.OnDeath();
+            Container container = UnityEngine.Object.FindObjectsByType<TombStone>(FindObjectsSortMode.None).Single().GetComponent<Container>();
+            _scene.Track(container.gameObject);
+            Assert.Equal(0, _scene.Bag.NrOfItems());
+            _scene.Player.OnSpawned(false);
+            container.TakeAll(_scene.Player);
+            EngineHost.RunFrames(3);
+
+            ItemDrop.ItemData helmet = _scene.Bag.GetAllItems().Single(i => i.m_shared.m_name == "$item_helmet");
+            Assert.Same(helmet, _scene.Player.m_helmetItem);
+            Assert.Equal(SlotsScene.Special(18), SlotsScene.Cell(helmet));
+            Assert.Same(_scene.Bag.GetItemAt(0, 0), _scene.Player.m_rightItem);
+            Assert.False(_scene.Bag.GetItemAt(2, 2).m_equipped);
+        }
+
+        [Fact]
+        public void InventoryScreenCaptionsTheCellsAndHudShowsTheQuickAmmoAndFoodBars()
+        {
+            (int x, int y) ammo = SlotsScene.Special(8);
+            ItemDrop.ItemData arrows = _scene.Put(SlotsScene.Item("arrow", ItemDrop.ItemData.ItemType.Ammo, 37, 100), ammo.x, ammo.y);
+            _scene.StartHud();
+            _scene.OpenInventory();
+
+            Transform head = Element(SlotsScene.Special(18));
+            Assert.Equal("Head", SlotsScene.Text(head, "binding"));
+            Assert.True(Element(SlotsScene.Special(9)).Find("EncounterQoL_SlotPlaceholder").gameObject.activeSelf);
+            Assert.Null(Element(ammo).Find("EncounterQoL_SlotPlaceholder"));
+
+            Transform bars = _scene.Hud.m_rootObject.transform.Find("EncounterQoL_ExtraSlotsHud");
+            Assert.Equal("Alt+1", SlotsScene.Text(bars, "EncounterQoL_QuickHotbar/Quick 1/binding"));
+            Assert.Equal("Keypad4", SlotsScene.Text(bars, "EncounterQoL_AmmoHotbar/Ammo 1/binding"));
+            Assert.Equal("37", SlotsScene.Text(bars, "EncounterQoL_AmmoHotbar/Ammo 1/amount"));
+            Assert.Same(arrows.GetIcon(), bars.Find("EncounterQoL_AmmoHotbar/Ammo 1/icon").GetComponent<UnityEngine.UI.Image>().sprite);
+            Assert.Equal("Keypad1", SlotsScene.Text(bars, "EncounterQoL_FoodHotbar/Food 1/binding"));
+        }
+
+        private Transform Element((int x, int y) cell)
+        {
+            return _scene.Gui.m_playerGrid.m_elements.First(e => e.Position.x == cell.x && e.Position.y == cell.y).transform;
+        }
+    }
+}

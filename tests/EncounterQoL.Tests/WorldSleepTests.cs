@@ -1,0 +1,179 @@
+using System;
+using System.Collections.Generic;
+using TMPro;
+using UnityEngine;
+using Xunit;
+
+namespace EncounterQoL.Tests
+{
+    /// <summary>A one-process session: a server with this process's player and other peers' players.</summary>
+    internal sealed class WorldScene : IDisposable
+    {
+        public readonly List<GameObject> Made = new List<GameObject>();
+        public readonly ZNet Net;
+        private GameObject _prefabs;
+
+        public WorldScene()
+        {
+            ZDOMan.SetSessionID(1L);
+            Net = Add<ZNet>("ZNet");
+        }
+
+        public T Add<T>(string name) where T : Component
+        {
+            GameObject go = new GameObject(name, typeof(T));
+            Made.Add(go);
+            return go.GetComponent<T>();
+        }
+
+        /// <summary>A networked object at a place (its ZDO there too).</summary>
+        public GameObject AddAt(string name, Vector3 position, params Type[] components)
+        {
+            GameObject go = new GameObject(name, components);
+            Made.Add(go);
+            go.transform.position = position;
+            ZNetView view = go.GetComponent<ZNetView>();
+            if (view != null && view.GetZDO() != null)
+            {
+                view.GetZDO().SetPosition(position);
+            }
+            return go;
+        }
+
+        /// <summary>A prefab: active itself, kept asleep under an inactive holder, so its copies wake.</summary>
+        public GameObject Prefab(string name, params Type[] components)
+        {
+            if (_prefabs == null)
+            {
+                _prefabs = new GameObject("WorldPrefabs");
+                _prefabs.SetActive(false);
+                Made.Add(_prefabs);
+            }
+            GameObject go = new GameObject(name, components);
+            go.transform.SetParent(_prefabs.transform, false);
+            return go;
+        }
+
+        public static ItemDrop.ItemData Item(string name, int stack, GameObject dropPrefab = null)
+        {
+            ItemDrop.ItemData item = new ItemDrop.ItemData();
+            item.m_shared.m_name = name;
+            item.m_shared.m_maxStackSize = 100;
+            item.m_stack = stack;
+            item.m_dropPrefab = dropPrefab;
+            return item;
+        }
+
+        /// <summary>A player whose ZDO belongs to uid; uid 1 is this process's own player.</summary>
+        public Player AddPlayer(long uid, string name, Vector3 position)
+        {
+            GameObject go = new GameObject(name, typeof(ZNetView), typeof(Player));
+            go.transform.position = position;
+            Made.Add(go);
+            Player player = go.GetComponent<Player>();
+            player.SetPlayerID(uid, name);
+            player.m_nview.GetZDO().SetOwner(uid);
+            if (uid == ZNet.GetUID())
+            {
+                player.SetLocalPlayer();
+            }
+            else
+            {
+                Net.m_peers.Add(new ZNetPeer(uid, name, false));
+            }
+            return player;
+        }
+
+        /// <summary>
+        /// Lets the plug-in's welcome window come up (a second after a player enters a world) and
+        /// closes it, as a player does before playing on; while it is open it takes all input.
+        /// </summary>
+        public static void CloseWelcome()
+        {
+            EngineHost.RunFrames((int)(1.1f / EngineHost.FrameSeconds));
+            if (GUI.Drawn.Exists(e => e.Kind == "window" && e.Text == "Welcome to Encounter QoL!"))
+            {
+                GUI.Click("Close");
+                EngineHost.RunFrames((int)(0.3f / EngineHost.FrameSeconds));
+            }
+        }
+
+        public void Dispose()
+        {
+            if (Player.m_localPlayer != null)
+            {
+                Made.Add(Player.m_localPlayer.gameObject);
+            }
+            for (int i = Made.Count - 1; i >= 0; i--)
+            {
+                UnityEngine.Object.DestroyImmediate(Made[i]);
+            }
+            Player.m_localPlayer = null;
+            ZDOMan.SetSessionID(1L);
+            EngineHost.RunFrames(1);
+        }
+    }
+
+    [Collection("Plugin")]
+    public sealed class WorldSleepTests : IDisposable
+    {
+        private readonly WorldScene _scene = new WorldScene();
+
+        public void Dispose()
+        {
+            _scene.Dispose();
+        }
+
+        private static string VoteText(Hud hud)
+        {
+            Transform text = hud.transform.Find("EncounterQoL_BetterSleepVote/VoteText");
+            return text != null && text.gameObject.activeInHierarchy ? text.GetComponent<TextMeshProUGUI>().text : null;
+        }
+
+        private Hud StartVote()
+        {
+            _scene.Add<EnvMan>("EnvMan");
+            _scene.Add<Game>("Game");
+            Hud hud = _scene.Add<Hud>("Hud");
+            _scene.AddPlayer(1L, "Host", Vector3.zero);
+            _scene.AddPlayer(2L, "Other", Vector3.zero).SetSleeping(true);
+            EngineHost.RunFrames(2);
+            return hud;
+        }
+
+        [Fact]
+        public void SomeoneInBedStartsAVoteAndAYesStartsSleep()
+        {
+            Hud hud = StartVote();
+            Assert.Equal("Sleep Vote - 30s\n[Enter] YES     [Backspace] NO\nNo response = YES", VoteText(hud));
+
+            Input.PressKey(KeyCode.Return);
+            EngineHost.RunFrames(2);
+
+            Assert.True(_scene.Net.GetTimeSeconds() >= 300.0);
+            Assert.Null(VoteText(hud));
+        }
+
+        [Fact]
+        public void OneNoCancelsTheVoteAndNoNewVoteOpensWhileSomeoneStaysInBed()
+        {
+            Hud hud = StartVote();
+
+            Input.PressKey(KeyCode.Backspace);
+            EngineHost.RunFrames(3);
+
+            Assert.True(_scene.Net.GetTimeSeconds() < 300.0);
+            Assert.Null(VoteText(hud));
+        }
+
+        [Fact]
+        public void SilenceCountsAsYesWhenTheThirtySecondsRunOut()
+        {
+            StartVote();
+
+            EngineHost.RunFrames((int)(30.5f / EngineHost.FrameSeconds));
+
+            Assert.True(_scene.Net.GetTimeSeconds() >= 300.0);
+        }
+    }
+}
