@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Logging;
@@ -98,11 +99,11 @@ namespace EncounterQoL.Tests
         [Fact]
         public void WithTheStandalonePluginLoadedTheModuleOnlyWarns()
         {
-            const string standalone = "com.maxsch.valheim.MultiUserChest";
+            string standalone = (string)typeof(SharedChestsModule)
+                .GetField("StandaloneGuid", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
             int before = PatchCount("Pickup");
             int logStart = _plugin.Log.Count;
             Chainloader.PluginInfos[standalone] = new PluginInfo();
-            LogEventArgs[] logged;
             try
             {
                 new SharedChestsModule(new ManualLogSource("Encounter QoL")).Initialize();
@@ -110,10 +111,8 @@ namespace EncounterQoL.Tests
             finally
             {
                 Chainloader.PluginInfos.Remove(standalone);
-                // The start-up test reads the whole log for warnings; this one was asked for.
-                logged = _plugin.Log.Skip(logStart).ToArray();
-                _plugin.Log.RemoveRange(logStart, logged.Length);
             }
+            LogEventArgs[] logged = _plugin.Log.Skip(logStart).ToArray();
 
             Assert.Equal(before, PatchCount("Pickup"));
             Assert.Contains(logged, e => e.Level == LogLevel.Warning

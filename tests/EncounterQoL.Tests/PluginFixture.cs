@@ -19,6 +19,9 @@ namespace EncounterQoL.Tests
     {
         public readonly List<LogEventArgs> Log = new List<LogEventArgs>();
 
+        /// <summary>What was logged until the plug-in's first frame, before any test ran.</summary>
+        public readonly List<LogEventArgs> StartupLog;
+
         public PluginFixture()
         {
             BepInEx.Logging.Logger.Listeners.Add(this);
@@ -26,6 +29,7 @@ namespace EncounterQoL.Tests
             Chainloader.LoadPlugins(typeof(Jotunn.Main).Assembly);
             Chainloader.LoadPlugins(Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "EncounterQoL.dll")));
             EngineHost.RunFrames(1);
+            StartupLog = new List<LogEventArgs>(Log);
         }
 
         public void LogEvent(object sender, LogEventArgs eventArgs)

@@ -196,6 +196,7 @@ namespace EncounterQoL.Tests
         public void Dispose()
         {
             _scene.Dispose();
+            ObjectDB.instance = null;
         }
 
         [Fact]
@@ -227,19 +228,38 @@ namespace EncounterQoL.Tests
             Assert.Equal((0, 0), SlotsScene.Cell(_scene.Bag.GetAllItems().Single(i => i.m_shared.m_name == "$item_axe")));
         }
 
-        [Fact]
-        public void GridRefusesAnItemOnACellOfAnotherKindAndUnequipsWhatLeavesAnEquipmentCell()
+        [Theory]
+        [InlineData(ItemDrop.ItemData.ItemType.Ammo, 8, true)]
+        [InlineData(ItemDrop.ItemData.ItemType.Material, 8, false)]
+        [InlineData(ItemDrop.ItemData.ItemType.Consumable, 11, true)]
+        [InlineData(ItemDrop.ItemData.ItemType.Material, 11, false)]
+        [InlineData(ItemDrop.ItemData.ItemType.Trophy, 6, true)]
+        [InlineData(ItemDrop.ItemData.ItemType.Material, 6, false)]
+        [InlineData(ItemDrop.ItemData.ItemType.Material, 0, true)]
+        [InlineData(ItemDrop.ItemData.ItemType.Legs, 19, false)]
+        public void DraggedItemLandsOnASpecialCellOnlyOfItsKind(ItemDrop.ItemData.ItemType type, int index, bool accepted)
         {
-            ItemDrop.ItemData wood = _scene.Put(SlotsScene.Item("wood", ItemDrop.ItemData.ItemType.Material), 0, 1);
-            ItemDrop.ItemData helmet = _scene.Put(SlotsScene.Item("helmet", ItemDrop.ItemData.ItemType.Helmet), 1, 1);
-            _scene.Player.EquipItem(helmet);
+            ItemDrop.ItemData item = SlotsScene.Item("thing", type);
+            item.m_shared.m_food = 10f;
+            item = _scene.Put(item, 0, 1);
             _scene.OpenInventory();
 
             _scene.Click((0, 1));
-            _scene.Click(SlotsScene.Special(8));
-            Assert.Equal((0, 1), SlotsScene.Cell(wood));
+            _scene.Click(SlotsScene.Special(index));
 
-            _scene.Gui.SetupDragItem(null, null, 1);
+            Assert.Equal(accepted ? SlotsScene.Special(index) : (0, 1), SlotsScene.Cell(item));
+        }
+
+        [Fact]
+        public void ArmourDraggedOntoItsCellIsWornAndDraggedOutIsTakenOff()
+        {
+            ItemDrop.ItemData helmet = _scene.Put(SlotsScene.Item("helmet", ItemDrop.ItemData.ItemType.Helmet), 1, 1);
+            _scene.OpenInventory();
+
+            _scene.Click((1, 1));
+            _scene.Click(SlotsScene.Special(18));
+            Assert.Same(helmet, _scene.Player.m_helmetItem);
+
             _scene.Click(SlotsScene.Special(18));
             _scene.Click((3, 2));
             Assert.Equal((3, 2), SlotsScene.Cell(helmet));
@@ -268,16 +288,15 @@ namespace EncounterQoL.Tests
                 {
                     _scene.Put(SlotsScene.Item("stone", ItemDrop.ItemData.ItemType.Material), i, 5);
                 }
-                _scene.Put(SlotsScene.Item("arrow", ItemDrop.ItemData.ItemType.Ammo, 1, 100), SlotsScene.Special(8).Item1, SlotsScene.Special(8).Item2);
+                (int x, int y) first = SlotsScene.Special(8);
+                _scene.Put(SlotsScene.Item("arrow", ItemDrop.ItemData.ItemType.Ammo, 1, 100), first.x, first.y);
             }
             ConfigEntry<int> setting = _scene.Setting<int>("Extra Slots - Layout", "Ammo Slot Count");
             int logStart = _plugin.Log.Count;
 
             setting.Value = 1;
 
-            // Taken out of the shared log, which the start-up test reads for warnings.
             string[] logged = _plugin.Log.Skip(logStart).Select(e => e.Data.ToString()).ToArray();
-            _plugin.Log.RemoveRange(logStart, logged.Length);
             if (bagFull)
             {
                 Assert.Contains("Ammo Slot count reduction refused: no safe location for every removed slot item.", logged);
@@ -373,6 +392,44 @@ namespace EncounterQoL.Tests
         }
 
         [Fact]
+        public void CharacterSavedWithTwoExtraRowsLoadsIntoTheConfiguredOneRowWithItsCellsKept()
+        {
+            ObjectDB db = _scene.Add("ObjectDB").AddComponent<ObjectDB>();
+            db.gameObject.SetActive(true);
+            ConfigEntry<int> rows = _scene.Setting<int>("Extra Slots - Layout", "Additional Inventory Rows");
+            rows.Value = 2;
+            ItemDrop.ItemData helmet = Registered(db, SlotsScene.Item("helmet", ItemDrop.ItemData.ItemType.Helmet));
+            ItemDrop.ItemData arrows = Registered(db, SlotsScene.Item("arrow", ItemDrop.ItemData.ItemType.Ammo, 10, 100));
+            _scene.Player.EquipItem(_scene.Put(helmet, 1, 1));
+            _scene.Put(arrows, 1, 7);
+            Assert.Equal((2, 8), SlotsScene.Cell(_scene.Player.m_helmetItem));
+            ZPackage saved = new ZPackage();
+            _scene.Player.Save(saved);
+            UnityEngine.Object.DestroyImmediate(_scene.Player.gameObject);
+
+            rows.Value = 1;
+            GameObject go = _scene.Add("Player");
+            Player player = go.AddComponent<Player>();
+            go.SetActive(true);
+            player.SetLocalPlayer();
+            player.Load(new ZPackage(saved.GetArray()));
+
+            Assert.Equal(SlotsScene.Special(18), SlotsScene.Cell(player.m_helmetItem));
+            Assert.Equal(SlotsScene.Special(9), SlotsScene.Cell(player.GetInventory().GetAllItems().Single(i => i.m_shared.m_name == "$item_arrow")));
+        }
+
+        /// <summary>Registers an item prefab in the database, as a save names its items by prefab.</summary>
+        private ItemDrop.ItemData Registered(ObjectDB db, ItemDrop.ItemData item)
+        {
+            GameObject prefab = _scene.Add(item.m_shared.m_name.Substring(6));
+            prefab.AddComponent<ItemDrop>().m_itemData = item;
+            item.m_dropPrefab = prefab;
+            db.m_items.Add(prefab);
+            db.UpdateRegisters();
+            return item;
+        }
+
+        [Fact]
         public void InventoryScreenCaptionsTheCellsAndHudShowsTheQuickAmmoAndFoodBars()
         {
             (int x, int y) ammo = SlotsScene.Special(8);
@@ -381,6 +438,8 @@ namespace EncounterQoL.Tests
             _scene.OpenInventory();
 
             Transform head = Element(SlotsScene.Special(18));
+            // Beside the 8 cells of 70 of each visible row.
+            Assert.True(((RectTransform)head).anchoredPosition.x >= 8 * 70f);
             Assert.Equal("Head", SlotsScene.Text(head, "binding"));
             Assert.True(Element(SlotsScene.Special(9)).Find("EncounterQoL_SlotPlaceholder").gameObject.activeSelf);
             Assert.Null(Element(ammo).Find("EncounterQoL_SlotPlaceholder"));

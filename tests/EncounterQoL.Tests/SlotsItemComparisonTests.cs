@@ -42,6 +42,21 @@ namespace EncounterQoL.Tests
         }
 
         [Theory]
+        [InlineData(8f, 1f, "\nArmor: 8 <color=#FF7070>(-2)</color>")]
+        [InlineData(10f, 3f, "\nWeight: 3.0 <color=#FF7070>(+2.0)</color>")]
+        [InlineData(10f, 0.5f, "\nWeight: 0.5 <color=#70FF70>(-0.5)</color>")]
+        public void RowIsGreenOnlyWhereTheCandidateIsBetter(float armor, float weight, string row)
+        {
+            _scene.Player.EquipItem(Helmet("leatherhelmet", 10f, 1, 1));
+            ItemDrop.ItemData candidate = Helmet("bronzehelmet", armor, 2, 1);
+            candidate.m_shared.m_weight = weight;
+
+            _scene.OpenInventory();
+
+            Assert.EndsWith("Compared to Equipped: $item_leatherhelmet</b></color>" + row, Tooltip(candidate));
+        }
+
+        [Theory]
         [InlineData(HitData.DamageModifier.Resistant, "")]
         [InlineData(HitData.DamageModifier.Weak, "\nPierce Resist: <color=#70FF70>Weak -> Resistant</color>")]
         public void ResistanceRowAppearsOnlyWhenTheModifiersDiffer(HitData.DamageModifier worn, string row)

@@ -17,8 +17,8 @@ namespace EncounterQoL.Tests
         [Fact]
         public void EveryModuleStartsWithoutWarningOrError()
         {
-            string[] lines = _plugin.Log.Select(e => e.Data.ToString()).ToArray();
-            string[] problems = _plugin.Log
+            string[] lines = _plugin.StartupLog.Select(e => e.Data.ToString()).ToArray();
+            string[] problems = _plugin.StartupLog
                 .Where(e => (e.Level & (LogLevel.Warning | LogLevel.Error | LogLevel.Fatal)) != 0)
                 .Select(e => e.ToString()).ToArray();
 
