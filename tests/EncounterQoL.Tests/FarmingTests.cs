@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using BepInEx.Bootstrap;
-using BepInEx.Configuration;
 using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
@@ -16,19 +14,17 @@ namespace EncounterQoL.Tests
     /// looks down at the ground 2 m ahead, and the message HUD. Dispose destroys what it made and
     /// resets the statics it set.
     /// </summary>
-    internal sealed class FarmingScene : IDisposable
+    internal sealed class FarmingScene : Scene
     {
         private readonly HashSet<GameObject> _before = new HashSet<GameObject>(Resources.FindObjectsOfTypeAll<GameObject>());
-        private readonly Dictionary<ConfigEntryBase, object> _settings = new Dictionary<ConfigEntryBase, object>();
-        private readonly GameObject _prefabs;
         public readonly ZNet Net;
         public readonly Heightmap Ground;
         public readonly Player Player;
         public readonly MessageHud Messages;
 
         public FarmingScene()
+            : base(true)
         {
-            _prefabs = Add("Prefabs", Vector3.zero);
             Net = Activate(Add("ZNet", Vector3.zero)).AddComponent<ZNet>();
             Net.m_netTime = 1000.0;
             Messages = Activate(Add("MessageHud", Vector3.zero)).AddComponent<MessageHud>();
@@ -36,64 +32,25 @@ namespace EncounterQoL.Tests
             ground.AddComponent<BoxCollider>().size = new Vector3(64f, 1f, 64f);
             Ground = ground.AddComponent<Heightmap>();
             Activate(ground);
-            GameObject go = Add("Player", Vector3.zero);
-            go.AddComponent<ZNetView>();
-            Player = go.AddComponent<Player>();
-            Activate(go);
+            // The character has seen the welcome, which turns this setting off; Dispose puts it back.
+            Setting("Help & Welcome", "Show Welcome On Login");
+            Player = AddLocalPlayer(Vector3.zero, true, true);
             GameObject eye = new GameObject("Eye");
-            eye.transform.SetParent(go.transform, false);
+            eye.transform.SetParent(Player.transform, false);
             eye.transform.position = new Vector3(0f, 2f, 0f);
             eye.transform.rotation = Quaternion.LookRotation(new Vector3(0f, -1f, 1f));
             Player.m_eye = eye.transform;
-            // This character has seen the welcome, so its popup does not take the keys a second in.
-            Setting<bool>("Help & Welcome", "Show Welcome On Login");
-            Player.m_customData["EncounterQoL.WelcomeDismissed"] = "true";
-            Player.SetLocalPlayer();
         }
 
-        /// <summary>An inactive object at the position; components added to it wake on Activate.</summary>
-        public GameObject Add(string name, Vector3 position)
-        {
-            GameObject go = new GameObject(name);
-            go.SetActive(false);
-            go.transform.position = position;
-            return go;
-        }
-
-        public static GameObject Activate(GameObject go)
-        {
-            go.SetActive(true);
-            return go;
-        }
-
-        /// <summary>A prefab: under an inactive holder, so its scripts sleep until a copy is made.</summary>
-        public GameObject Prefab(string name)
-        {
-            GameObject go = new GameObject(name);
-            go.SetActive(false);
-            go.transform.SetParent(_prefabs.transform, false);
-            go.SetActive(true);
-            return go;
-        }
-
-        public GameObject Spawn(GameObject prefab, Vector3 position)
-        {
-            return Object.Instantiate(prefab, position, Quaternion.identity);
-        }
-
+        /// <summary>An item prefab that stacks to 100.</summary>
         public ItemDrop Item(string prefabName, string sharedName)
         {
-            ItemDrop drop = Prefab(prefabName).AddComponent<ItemDrop>();
-            drop.m_itemData.m_shared.m_name = sharedName;
-            drop.m_itemData.m_shared.m_maxStackSize = 100;
-            drop.m_itemData.m_dropPrefab = drop.gameObject;
-            return drop;
+            return Item(prefabName, sharedName, 100);
         }
 
         public ItemDrop.ItemData Give(ItemDrop prefab, int amount)
         {
-            ItemDrop.ItemData item = prefab.m_itemData.Clone();
-            item.m_stack = amount;
+            ItemDrop.ItemData item = Stack(prefab, amount);
             Player.GetInventory().AddItem(item);
             return item;
         }
@@ -114,18 +71,6 @@ namespace EncounterQoL.Tests
             return tool;
         }
 
-        /// <summary>A plug-in setting; Dispose puts its value back.</summary>
-        public ConfigEntry<T> Setting<T>(string section, string key)
-        {
-            ConfigFile config = Chainloader.PluginInfos["com.taltavia.encounterqol"].Instance.Config;
-            ConfigEntry<T> entry = (ConfigEntry<T>)config.First(pair => pair.Key.Section == section && pair.Key.Key == key).Value;
-            if (!_settings.ContainsKey(entry))
-            {
-                _settings[entry] = entry.BoxedValue;
-            }
-            return entry;
-        }
-
         /// <summary>Puts a module's private static back to a value (teardown only).</summary>
         public static void ResetStatic(string module, string field, object value)
         {
@@ -141,20 +86,10 @@ namespace EncounterQoL.Tests
         /// <summary>Holds the keys, taps the last one, and runs a frame.</summary>
         public void Press(params KeyCode[] keys)
         {
-            for (int i = 0; i < keys.Length - 1; i++)
-            {
-                Input.SetKey(keys[i], true);
-            }
-            Input.PressKey(keys[keys.Length - 1]);
-            EngineHost.RunFrames(1);
-            for (int i = 0; i < keys.Length - 1; i++)
-            {
-                Input.SetKey(keys[i], false);
-            }
-            EngineHost.RunFrames(1);
+            Scene.Press(keys[keys.Length - 1], keys.Take(keys.Length - 1).ToArray());
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
             // Everything made since the scene began (ghosts, placed pieces, spawned trees too).
             foreach (GameObject go in Resources.FindObjectsOfTypeAll<GameObject>())
@@ -164,14 +99,9 @@ namespace EncounterQoL.Tests
                     Object.DestroyImmediate(go);
                 }
             }
-            Player.m_localPlayer = null;
-            Input.ResetInputAxes();
-            // A frame without the network session ends the world session the HUD windows track.
-            EngineHost.RunFrames(1);
-            foreach (KeyValuePair<ConfigEntryBase, object> setting in _settings)
-            {
-                setting.Key.BoxedValue = setting.Value;
-            }
+            // Then, with no player or keys, a frame without the network session ends the world
+            // session the HUD windows track.
+            base.Dispose();
         }
     }
 

@@ -61,13 +61,6 @@ namespace EncounterQoL.Tests
             return drop;
         }
 
-        private static ItemDrop.ItemData Stack(ItemDrop prefab, int amount)
-        {
-            ItemDrop.ItemData item = prefab.m_itemData.Clone();
-            item.m_stack = amount;
-            return item;
-        }
-
         [Fact]
         public void AGrowingPlantTellsWhenItIsReady()
         {
@@ -109,9 +102,9 @@ namespace EncounterQoL.Tests
             chest.m_width = 8;
             chest.m_height = 4;
             go.SetActive(true);
-            chest.GetInventory().AddItem(Stack(wood, 20), new Vector2i(0, 0));
-            chest.GetInventory().AddItem(Stack(wood, 30), new Vector2i(1, 0));
-            chest.GetInventory().AddItem(Stack(stone, 5), new Vector2i(2, 0));
+            chest.GetInventory().AddItem(HudWorld.Stack(wood, 20), new Vector2i(0, 0));
+            chest.GetInventory().AddItem(HudWorld.Stack(wood, 30), new Vector2i(1, 0));
+            chest.GetInventory().AddItem(HudWorld.Stack(stone, 5), new Vector2i(2, 0));
 
             Assert.Equal("Chest (3/32)\nStone x5\nWood x50\n[E] Open", Look());
         }
@@ -207,7 +200,7 @@ namespace EncounterQoL.Tests
             container.m_height = 3;
             go.SetActive(true);
             box.SetActive(true);
-            container.GetInventory().AddItem(Stack(Item("Wood", 50), 10));
+            container.GetInventory().AddItem(HudWorld.Stack(Item("Wood", 50), 10));
             go.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_health, 50f);
 
             Assert.StartsWith("Cart\nHealth: 50%\nCargo: 1/18\n", Look());
@@ -231,8 +224,8 @@ namespace EncounterQoL.Tests
             go.SetActive(true);
             oreSwitch.SetActive(true);
             Inventory inventory = _world.Player.GetInventory();
-            inventory.AddItem(Stack(ore, 3));
-            inventory.AddItem(Stack(coal, 2));
+            inventory.AddItem(HudWorld.Stack(ore, 3));
+            inventory.AddItem(HudWorld.Stack(coal, 2));
             for (int i = 0; i < 3; i++)
             {
                 Assert.True(smelter.m_addOreSwitch.Interact(_world.Player, false, false));
@@ -310,7 +303,7 @@ namespace EncounterQoL.Tests
             container.m_height = 3;
             go.SetActive(true);
             box.SetActive(true);
-            container.GetInventory().AddItem(Stack(Item("Wood", 50), 10));
+            container.GetInventory().AddItem(HudWorld.Stack(Item("Wood", 50), 10));
             go.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_health, 80f);
 
             Assert.Equal("Karve\nHealth: 80%\nCargo: 1/18", Look());

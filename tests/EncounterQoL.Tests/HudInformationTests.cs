@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -12,9 +11,8 @@ namespace EncounterQoL.Tests
     /// the top-right corner, 20 in), a local player, and the Hud itself, woken as a prefab would be
     /// (its fields set before Awake). Dispose destroys everything it made and resets the statics.
     /// </summary>
-    internal sealed class HudWorld : IDisposable
+    internal sealed class HudWorld : Scene
     {
-        private readonly List<GameObject> _made = new List<GameObject>();
         public readonly RectTransform Canvas;
         public readonly GameObject HudRoot;
         public readonly Minimap Minimap;
@@ -22,6 +20,7 @@ namespace EncounterQoL.Tests
         public Hud Hud;
 
         public HudWorld()
+            : base(false)
         {
             Canvas = Rect("Canvas", null, new Vector2(1920f, 1080f));
             HudRoot = Rect("HudRoot", Canvas, Vector2.zero).gameObject;
@@ -39,25 +38,7 @@ namespace EncounterQoL.Tests
             Minimap.m_smallRoot = small.gameObject;
             map.SetActive(true);
 
-            GameObject player = Add("Player", new Vector3(0f, 0f, -500f));
-            Player = player.AddComponent<Player>();
-            player.SetActive(true);
-            Player.SetLocalPlayer();
-        }
-
-        /// <summary>An inactive object; components added to it wake when it is activated.</summary>
-        public GameObject Add(string name, Vector3 position)
-        {
-            GameObject go = new GameObject(name);
-            go.SetActive(false);
-            go.transform.position = position;
-            _made.Add(go);
-            return go;
-        }
-
-        public void Track(GameObject go)
-        {
-            _made.Add(go);
+            Player = AddLocalPlayer(new Vector3(0f, 0f, -500f), false, false);
         }
 
         public RectTransform Rect(string name, Transform parent, Vector2 size)
@@ -65,7 +46,7 @@ namespace EncounterQoL.Tests
             RectTransform rect = new GameObject(name, typeof(RectTransform)).GetComponent<RectTransform>();
             if (parent == null)
             {
-                _made.Add(rect.gameObject);
+                Track(rect.gameObject);
             }
             rect.SetParent(parent, false);
             rect.sizeDelta = size;
@@ -89,16 +70,8 @@ namespace EncounterQoL.Tests
             return found != null ? found.GetComponent<TMP_Text>().text : null;
         }
 
-        public void Dispose()
+        protected override void ResetStatics()
         {
-            for (int i = _made.Count - 1; i >= 0; i--)
-            {
-                if (_made[i] != null)
-                {
-                    UnityEngine.Object.DestroyImmediate(_made[i]);
-                }
-            }
-            Player.m_localPlayer = null;
             Game.m_noMap = false;
             Cursor.lockState = CursorLockMode.None;
             Cursor.visible = true;

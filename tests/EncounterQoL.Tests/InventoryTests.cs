@@ -13,15 +13,15 @@ namespace EncounterQoL.Tests
     /// display, the inventory screen and a local player at the origin. Dispose destroys everything
     /// it made and resets the statics it set.
     /// </summary>
-    internal sealed class InventoryScene : IDisposable
+    internal sealed class InventoryScene : Scene
     {
-        private readonly List<GameObject> _made = new List<GameObject>();
         public readonly ObjectDB Db;
         public readonly MessageHud Hud;
         public readonly InventoryGui Gui;
         public readonly Player Player;
 
         public InventoryScene()
+            : base(false)
         {
             // One frame with no world first, so the plug-in sees the last test's world session end.
             EngineHost.RunFrames(1);
@@ -29,13 +29,7 @@ namespace EncounterQoL.Tests
             Db = Add("ObjectDB", Vector3.zero, true).AddComponent<ObjectDB>();
             Hud = Add("MessageHud", Vector3.zero, true).AddComponent<MessageHud>();
             Gui = Add("InventoryGui", Vector3.zero, true).AddComponent<InventoryGui>();
-            GameObject go = Add("Player", Vector3.zero, false);
-            go.AddComponent<ZNetView>();
-            Player = go.AddComponent<Player>();
-            // This character has seen the plug-in's welcome window, so it does not take the keys.
-            Player.m_customData["EncounterQoL.WelcomeDismissed"] = "true";
-            go.SetActive(true);
-            Player.SetLocalPlayer();
+            Player = AddLocalPlayer(Vector3.zero, true, true);
         }
 
         public Inventory Bag
@@ -50,11 +44,7 @@ namespace EncounterQoL.Tests
 
         public GameObject Add(string name, Vector3 position, bool active)
         {
-            GameObject go = new GameObject(name);
-            go.SetActive(active);
-            go.transform.position = position;
-            _made.Add(go);
-            return go;
+            return active ? Activate(Add(name, position)) : Add(name, position);
         }
 
         /// <summary>An item prefab (kept inactive, outside the world), registered in the database.</summary>
@@ -74,21 +64,8 @@ namespace EncounterQoL.Tests
         /// <summary>Puts a stack of the prefab's item into the inventory at the given cell.</summary>
         public static ItemDrop.ItemData Put(Inventory inventory, ItemDrop prefab, int amount, int x, int y)
         {
-            ItemDrop.ItemData item = prefab.m_itemData.Clone();
-            item.m_stack = amount;
-            inventory.AddItem(item, amount, x, y, false);
+            inventory.AddItem(Stack(prefab, amount), amount, x, y, false);
             return inventory.GetItemAt(x, y);
-        }
-
-        public Container Chest(Vector3 position)
-        {
-            GameObject go = Add("piece_chest_wood", position, false);
-            go.AddComponent<ZNetView>();
-            Container chest = go.AddComponent<Container>();
-            chest.m_width = 5;
-            chest.m_height = 2;
-            go.SetActive(true);
-            return chest;
         }
 
         /// <summary>Tab opens the inventory screen.</summary>
@@ -107,22 +84,6 @@ namespace EncounterQoL.Tests
         public static void Click(InventoryGrid grid, int x, int y)
         {
             Cell(grid, x, y).m_button.OnPointerClick(null);
-        }
-
-        /// <summary>Holds the modifiers and presses the key for one frame.</summary>
-        public static void Press(KeyCode key, params KeyCode[] held)
-        {
-            foreach (KeyCode modifier in held)
-            {
-                Input.SetKey(modifier, true);
-            }
-            Input.PressKey(key);
-            EngineHost.RunFrames(1);
-            foreach (KeyCode modifier in held)
-            {
-                Input.SetKey(modifier, false);
-            }
-            EngineHost.RunFrames(1);
         }
 
         /// <summary>
@@ -172,21 +133,17 @@ namespace EncounterQoL.Tests
             return Traverse.Create(manager).Field<List<IQoLModule>>("_modules").Value.Single(m => m.Name == name);
         }
 
-        public void Dispose()
+        protected override void ResetStatics()
+        {
+            MultiUserChest.ContainerHandler.Clear();
+            ObjectDB.instance = null;
+        }
+
+        public override void Dispose()
         {
             // The player closes the inventory first, as that drops whatever a screen left armed.
             Gui.Hide();
-            for (int i = _made.Count - 1; i >= 0; i--)
-            {
-                if (_made[i] != null)
-                {
-                    UnityEngine.Object.DestroyImmediate(_made[i]);
-                }
-            }
-            MultiUserChest.ContainerHandler.Clear();
-            ObjectDB.instance = null;
-            Player.m_localPlayer = null;
-            Input.ResetInputAxes();
+            base.Dispose();
         }
     }
 }

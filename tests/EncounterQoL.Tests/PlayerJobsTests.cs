@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Bootstrap;
-using BepInEx.Configuration;
 using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
@@ -10,12 +8,16 @@ using Object = UnityEngine.Object;
 namespace EncounterQoL.Tests
 {
     /// <summary>Builds a scene for the player jobs and removes everything it added afterwards.</summary>
-    public abstract class PlayerJobsScene : IDisposable
+    public abstract class PlayerJobsScene : Scene
     {
         private readonly HashSet<GameObject> _before = new HashSet<GameObject>(Object.FindObjectsOfType<GameObject>());
-        private readonly Dictionary<ConfigEntryBase, object> _settings = new Dictionary<ConfigEntryBase, object>();
 
-        public virtual void Dispose()
+        protected PlayerJobsScene()
+            : base(false)
+        {
+        }
+
+        public override void Dispose()
         {
             foreach (GameObject go in Object.FindObjectsOfType<GameObject>())
             {
@@ -24,23 +26,12 @@ namespace EncounterQoL.Tests
                     Object.DestroyImmediate(go);
                 }
             }
-            foreach (KeyValuePair<ConfigEntryBase, object> setting in _settings)
-            {
-                setting.Key.BoxedValue = setting.Value;
-            }
-            Player.m_localPlayer = null;
-            Input.SetKey(KeyCode.LeftShift, false);
+            base.Dispose();
         }
 
         protected void Set(string section, string key, object value)
         {
-            ConfigFile config = Chainloader.PluginInfos["com.taltavia.encounterqol"].Instance.Config;
-            ConfigEntryBase entry = config.First(pair => pair.Key.Section == section && pair.Key.Key == key).Value;
-            if (!_settings.ContainsKey(entry))
-            {
-                _settings[entry] = entry.BoxedValue;
-            }
-            entry.BoxedValue = value;
+            Setting(section, key).BoxedValue = value;
         }
 
         protected static T Make<T>(string name, Vector3 position = default(Vector3)) where T : Component

@@ -1,7 +1,5 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using TMPro;
 using UnityEngine;
@@ -15,40 +13,22 @@ namespace EncounterQoL.Tests
     /// cell i sits at (i % 8, 5 + i / 8). Dispose destroys what it made, resets the statics and
     /// puts changed settings back.
     /// </summary>
-    internal sealed class SlotsScene : IDisposable
+    internal sealed class SlotsScene : Scene
     {
-        private readonly List<GameObject> _made = new List<GameObject>();
-        private readonly Dictionary<ConfigEntryBase, object> _settings = new Dictionary<ConfigEntryBase, object>();
         public readonly Player Player;
         public InventoryGui Gui;
         public Hud Hud;
         public HotkeyBar Bar;
 
         public SlotsScene()
+            : base(false)
         {
-            GameObject go = Add("Player");
-            Player = go.AddComponent<Player>();
-            go.SetActive(true);
-            Player.SetLocalPlayer();
+            Player = AddLocalPlayer(Vector3.zero, false, false);
         }
 
         public Inventory Bag
         {
             get { return Player.GetInventory(); }
-        }
-
-        /// <summary>An inactive object; components added to it wake when it is activated.</summary>
-        public GameObject Add(string name)
-        {
-            GameObject go = new GameObject(name);
-            go.SetActive(false);
-            _made.Add(go);
-            return go;
-        }
-
-        public void Track(GameObject go)
-        {
-            _made.Add(go);
         }
 
         public static ItemDrop.ItemData Item(string name, ItemDrop.ItemData.ItemType type, int stack = 1, int maxStack = 1)
@@ -109,33 +89,17 @@ namespace EncounterQoL.Tests
             Gui.m_playerGrid.m_elements.First(e => e.Position.x == cell.x && e.Position.y == cell.y).m_button.OnPointerClick(null);
         }
 
-        /// <summary>Holds the modifiers and presses the key for one frame, then lets go.</summary>
-        public static void Press(KeyCode key, params KeyCode[] held)
-        {
-            foreach (KeyCode modifier in held)
-            {
-                Input.SetKey(modifier, true);
-            }
-            Input.PressKey(key);
-            EngineHost.RunFrames(1);
-            foreach (KeyCode modifier in held)
-            {
-                Input.SetKey(modifier, false);
-            }
-            EngineHost.RunFrames(1);
-        }
-
         /// <summary>The HUD: a 1920 x 1080 root (measured from its bottom-left corner) and the hotbar.</summary>
         public Hud StartHud()
         {
             GameObject bar = Add("ActionBar");
             Bar = bar.AddComponent<HotkeyBar>();
             bar.SetActive(true);
-            _made.Add(Bar.m_elementPrefab);
+            Track(Bar.m_elementPrefab);
             GameObject go = Add("Hud");
             Hud = go.AddComponent<Hud>();
             RectTransform root = new GameObject("HudRoot", typeof(RectTransform)).GetComponent<RectTransform>();
-            _made.Add(root.gameObject);
+            Track(root.gameObject);
             root.pivot = Vector2.zero;
             root.sizeDelta = new Vector2(1920f, 1080f);
             Hud.m_rootObject = root.gameObject;
@@ -149,36 +113,6 @@ namespace EncounterQoL.Tests
         {
             Transform found = root.Find(path);
             return found != null && found.gameObject.activeInHierarchy ? found.GetComponent<TMP_Text>().text : null;
-        }
-
-        /// <summary>A setting of the plug-in; its value is put back on Dispose.</summary>
-        public ConfigEntry<T> Setting<T>(string section, string key)
-        {
-            ConfigFile config = Chainloader.PluginInfos["com.taltavia.encounterqol"].Instance.Config;
-            ConfigEntryBase entry = config.First(pair => pair.Key.Section == section && pair.Key.Key == key).Value;
-            if (!_settings.ContainsKey(entry))
-            {
-                _settings[entry] = entry.BoxedValue;
-            }
-            return (ConfigEntry<T>)entry;
-        }
-
-        public void Dispose()
-        {
-            for (int i = _made.Count - 1; i >= 0; i--)
-            {
-                if (_made[i] != null)
-                {
-                    UnityEngine.Object.DestroyImmediate(_made[i]);
-                }
-            }
-            Player.m_localPlayer = null;
-            Input.ResetInputAxes();
-            // With the player gone the layout settings are only recorded, nothing migrates.
-            foreach (KeyValuePair<ConfigEntryBase, object> setting in _settings)
-            {
-                setting.Key.BoxedValue = setting.Value;
-            }
         }
     }
 

@@ -12,91 +12,20 @@ namespace EncounterQoL.Tests
     /// standing at the origin facing +z over a block of ground, item prefabs and chests. Dispose
     /// destroys everything it made and resets the statics it set.
     /// </summary>
-    internal sealed class StationsScene : IDisposable
+    internal sealed class StationsScene : Scene
     {
-        private readonly List<GameObject> _made = new List<GameObject>();
-        private readonly GameObject _prefabs;
         private readonly Vector3 _mousePosition = Input.mousePosition;
         public readonly Player Player;
 
         public StationsScene()
+            : base(true)
         {
             // One frame before the world loads, so what tracks the world session starts afresh.
             EngineHost.RunFrames(1);
-            _prefabs = Add("Prefabs", Vector3.zero);
             // The world clock has run for an hour.
             Activate(Add("ZNet", Vector3.zero)).AddComponent<ZNet>().m_netTime = 3600d;
             Activate(Add("Ground", new Vector3(0f, 0f, 3f))).AddComponent<BoxCollider>().size = new Vector3(2f, 2f, 2f);
-            GameObject go = Add("Player", Vector3.zero);
-            go.AddComponent<ZNetView>();
-            Player = go.AddComponent<Player>();
-            Activate(go);
-            Player.SetLocalPlayer();
-        }
-
-        /// <summary>An inactive object at the position; components added to it wake on Activate.</summary>
-        public GameObject Add(string name, Vector3 position)
-        {
-            GameObject go = new GameObject(name);
-            go.SetActive(false);
-            go.transform.position = position;
-            _made.Add(go);
-            return go;
-        }
-
-        public static GameObject Activate(GameObject go)
-        {
-            go.SetActive(true);
-            return go;
-        }
-
-        /// <summary>
-        /// A prefab: active itself but under an inactive holder, so its scripts sleep until a copy
-        /// is instantiated into the world.
-        /// </summary>
-        public GameObject Prefab(string name)
-        {
-            GameObject go = new GameObject(name);
-            go.SetActive(false);
-            go.transform.SetParent(_prefabs.transform, false);
-            go.SetActive(true);
-            return go;
-        }
-
-        /// <summary>A copy of the prefab standing in the world.</summary>
-        public GameObject Spawn(GameObject prefab, Vector3 position)
-        {
-            GameObject go = UnityEngine.Object.Instantiate(prefab, position, Quaternion.identity);
-            _made.Add(go);
-            return go;
-        }
-
-        /// <summary>An item prefab.</summary>
-        public ItemDrop Item(string prefabName, string sharedName, int maxStack = 50)
-        {
-            ItemDrop drop = Prefab(prefabName).AddComponent<ItemDrop>();
-            drop.m_itemData.m_shared.m_name = sharedName;
-            drop.m_itemData.m_shared.m_maxStackSize = maxStack;
-            drop.m_itemData.m_dropPrefab = drop.gameObject;
-            return drop;
-        }
-
-        public static ItemDrop.ItemData Stack(ItemDrop prefab, int amount)
-        {
-            ItemDrop.ItemData item = prefab.m_itemData.Clone();
-            item.m_stack = amount;
-            return item;
-        }
-
-        public Container Chest(Vector3 position, string name = "piece_chest_wood")
-        {
-            GameObject go = Add(name, position);
-            go.AddComponent<ZNetView>();
-            Container chest = go.AddComponent<Container>();
-            chest.m_width = 5;
-            chest.m_height = 2;
-            Activate(go);
-            return chest;
+            Player = AddLocalPlayer(Vector3.zero, true, false);
         }
 
         /// <summary>Puts a hammer whose build table holds the pieces in the bag and equips it.</summary>
@@ -124,8 +53,8 @@ namespace EncounterQoL.Tests
             return piece;
         }
 
-        /// <summary>The plug-in's setting of that section and key.</summary>
-        public static ConfigEntry<T> Setting<T>(string section, string key)
+        /// <summary>The plug-in's setting of that section and key (not put back: the tests reset it).</summary>
+        public static new ConfigEntry<T> Setting<T>(string section, string key)
         {
             foreach (PluginInfo info in Chainloader.PluginInfos.Values)
             {
@@ -140,24 +69,18 @@ namespace EncounterQoL.Tests
             throw new InvalidOperationException("No setting " + section + "/" + key);
         }
 
-        public void Dispose()
+        protected override void ResetStatics()
+        {
+            Input.mousePosition = _mousePosition;
+        }
+
+        public override void Dispose()
         {
             if (Player.m_placementGhost != null)
             {
                 UnityEngine.Object.DestroyImmediate(Player.m_placementGhost);
             }
-            for (int i = _made.Count - 1; i >= 0; i--)
-            {
-                if (_made[i] != null)
-                {
-                    UnityEngine.Object.DestroyImmediate(_made[i]);
-                }
-            }
-            Player.m_localPlayer = null;
-            Input.ResetInputAxes();
-            Input.mousePosition = _mousePosition;
-            // One frame outside the world, so what tracks the world session sees it end.
-            EngineHost.RunFrames(1);
+            base.Dispose();
         }
     }
 }

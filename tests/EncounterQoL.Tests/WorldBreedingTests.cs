@@ -14,7 +14,7 @@ namespace EncounterQoL.Tests
         {
             foreach (Character child in UnityEngine.Object.FindObjectsByType<Character>(FindObjectsSortMode.None).Where(c => c.name == "Piglet(Clone)"))
             {
-                _scene.Made.Add(child.gameObject);
+                _scene.Track(child.gameObject);
             }
             _scene.Dispose();
         }

@@ -28,7 +28,7 @@ namespace EncounterQoL.Tests
         {
             foreach (TombStone grave in UnityEngine.Object.FindObjectsByType<TombStone>(FindObjectsSortMode.None))
             {
-                _scene.Made.Add(grave.gameObject);
+                _scene.Track(grave.gameObject);
             }
             _scene.Dispose();
         }

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
 using Xunit;
@@ -7,13 +6,13 @@ using Xunit;
 namespace EncounterQoL.Tests
 {
     /// <summary>A one-process session: a server with this process's player and other peers' players.</summary>
-    internal sealed class WorldScene : IDisposable
+    internal sealed class WorldScene : Scene
     {
-        public readonly List<GameObject> Made = new List<GameObject>();
         public readonly ZNet Net;
         private GameObject _prefabs;
 
         public WorldScene()
+            : base(true)
         {
             ZDOMan.SetSessionID(1L);
             Net = Add<ZNet>("ZNet");
@@ -22,7 +21,7 @@ namespace EncounterQoL.Tests
         public T Add<T>(string name) where T : Component
         {
             GameObject go = new GameObject(name, typeof(T));
-            Made.Add(go);
+            Track(go);
             return go.GetComponent<T>();
         }
 
@@ -30,7 +29,7 @@ namespace EncounterQoL.Tests
         public GameObject AddAt(string name, Vector3 position, params Type[] components)
         {
             GameObject go = new GameObject(name, components);
-            Made.Add(go);
+            Track(go);
             go.transform.position = position;
             ZNetView view = go.GetComponent<ZNetView>();
             if (view != null && view.GetZDO() != null)
@@ -47,7 +46,7 @@ namespace EncounterQoL.Tests
             {
                 _prefabs = new GameObject("WorldPrefabs");
                 _prefabs.SetActive(false);
-                Made.Add(_prefabs);
+                Track(_prefabs);
             }
             GameObject go = new GameObject(name, components);
             go.transform.SetParent(_prefabs.transform, false);
@@ -69,7 +68,7 @@ namespace EncounterQoL.Tests
         {
             GameObject go = new GameObject(name, typeof(ZNetView), typeof(Player));
             go.transform.position = position;
-            Made.Add(go);
+            Track(go);
             Player player = go.GetComponent<Player>();
             player.SetPlayerID(uid, name);
             player.m_nview.GetZDO().SetOwner(uid);
@@ -98,19 +97,19 @@ namespace EncounterQoL.Tests
             }
         }
 
-        public void Dispose()
+        protected override void ResetStatics()
         {
+            ZDOMan.SetSessionID(1L);
+        }
+
+        public override void Dispose()
+        {
+            // The local player goes too, even one the game made itself.
             if (Player.m_localPlayer != null)
             {
-                Made.Add(Player.m_localPlayer.gameObject);
+                Track(Player.m_localPlayer.gameObject);
             }
-            for (int i = Made.Count - 1; i >= 0; i--)
-            {
-                UnityEngine.Object.DestroyImmediate(Made[i]);
-            }
-            Player.m_localPlayer = null;
-            ZDOMan.SetSessionID(1L);
-            EngineHost.RunFrames(1);
+            base.Dispose();
         }
     }
 

@@ -44,7 +44,7 @@ namespace EncounterQoL.Tests
             GameObject prefab = _scene.Prefab("GameCamera", typeof(GameCamera));
             prefab.GetComponent<GameCamera>().m_maxDistanceBoat = 10f;
             GameCamera camera = UnityEngine.Object.Instantiate(prefab).GetComponent<GameCamera>();
-            _scene.Made.Add(camera.gameObject);
+            _scene.Track(camera.gameObject);
             Player player = _scene.AddPlayer(1L, "Helmsman", Vector3.zero);
             player.m_attached = true;
             player.m_attachedToShip = true;
