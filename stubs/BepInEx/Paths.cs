@@ -6,12 +6,10 @@ namespace BepInEx
     public static class Paths
     {
         /// <summary>
-        /// The loader's root folder; config and plugins sit below it. Defaults to ./BepInEx.
+        /// The loader's root folder; config sits below it. Defaults to ./BepInEx.
         /// </summary>
         public static string BepInExRootPath { get; set; } = Path.Combine(Directory.GetCurrentDirectory(), "BepInEx");
 
         public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
-
-        public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
     }
 }

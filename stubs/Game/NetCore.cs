@@ -64,20 +64,10 @@ public partial class ZNet : MonoBehaviour
         return m_isServer;
     }
 
-    public bool IsDedicated()
-    {
-        return m_isDedicated;
-    }
-
     /// <summary>Connected peers, plus this process's own player unless it is a dedicated server.</summary>
     public int GetNrOfPlayers()
     {
         return m_peers.Count + (m_isDedicated ? 0 : 1);
-    }
-
-    public List<ZNetPeer> GetPeers()
-    {
-        return m_peers;
     }
 
     public ZNetPeer GetPeer(long uid)
@@ -145,7 +135,6 @@ public partial class ZNetPeer
     public long m_uid;
     public ZDOID m_characterID = ZDOID.None;
     public string m_playerName = "";
-    public Vector3 m_refPos;
     public bool m_server;
 
     public ZNetPeer(long uid, string playerName, bool server)

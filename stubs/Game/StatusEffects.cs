@@ -55,8 +55,6 @@ public partial class StatusEffect : ScriptableObject
 
 public partial class SE_Stats : StatusEffect
 {
-    public float m_healthRegenMultiplier = 1f;
-    public float m_staminaRegenMultiplier = 1f;
 }
 
 public partial class SE_Rested : SE_Stats
@@ -76,7 +74,6 @@ public partial class SEMan
     public static readonly int s_statusEffectWet = "Wet".GetStableHashCode();
     public static readonly int s_statusEffectCold = "Cold".GetStableHashCode();
     public static readonly int s_statusEffectFreezing = "Freezing".GetStableHashCode();
-    public static readonly int s_statusEffectBurning = "Burning".GetStableHashCode();
 
     public List<StatusEffect> m_statusEffects = new List<StatusEffect>();
     public Character m_character;

@@ -362,7 +362,6 @@ public partial class Minimap : MonoBehaviour
 
     public MapMode m_mode = MapMode.Small;
     public GameObject m_smallRoot;
-    public GameObject m_largeRoot;
     public TMP_Text m_biomeNameSmall;
     public int m_textureSize = 256;
     public float m_pixelSize = 64f;

@@ -30,22 +30,6 @@ namespace BepInEx.Configuration
             return MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && ModifiersHeld();
         }
 
-        /// <summary>
-        /// True while the main key and every modifier are held.
-        /// </summary>
-        public bool IsPressed()
-        {
-            return MainKey != KeyCode.None && Input.GetKey(MainKey) && ModifiersHeld();
-        }
-
-        /// <summary>
-        /// True in the frame the main key is released while every modifier is held.
-        /// </summary>
-        public bool IsUp()
-        {
-            return MainKey != KeyCode.None && Input.GetKeyUp(MainKey) && ModifiersHeld();
-        }
-
         private bool ModifiersHeld()
         {
             return Modifiers.All(Input.GetKey);
