@@ -412,10 +412,6 @@ namespace UnityEngine
         }
     }
 
-    public partial class MeshRenderer : Renderer
-    {
-    }
-
     public partial class SkinnedMeshRenderer : Renderer
     {
         public Mesh sharedMesh { get; set; }
