@@ -2,7 +2,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-public partial class Character : MonoBehaviour
+public partial class Character : MonoBehaviour, Hoverable
 {
     public static List<Character> s_characters = new List<Character>();
 
@@ -58,9 +58,11 @@ public partial class Character : MonoBehaviour
         return false;
     }
 
+    /// <summary>A tame creature shows its Tameable's hover text; any other character its name.</summary>
     public virtual string GetHoverText()
     {
-        return m_name;
+        Tameable tameable = GetComponent<Tameable>();
+        return tameable != null ? tameable.GetHoverText() : m_name;
     }
 
     public virtual string GetHoverName()

@@ -279,13 +279,16 @@ namespace EncounterQoL.Tests
         }
 
         [Fact]
-        public void AYoungCreatureBeyondReachShowsWhenItGrowsUp()
+        public void AYoungCreatureWithinReachAndBeyondShowsWhenItGrowsUp()
         {
             GameObject go = FarThing("Wolf cub");
+            go.transform.position = Front;
             go.AddComponent<Character>().m_name = "Wolf cub";
             go.AddComponent<Growup>().m_growTime = 60f;
             go.SetActive(true);
 
+            Assert.Equal("Wolf cub\nAdult in: 1m 00s", Look());
+            go.transform.position = new Vector3(0f, 0f, -493f);
             Assert.Equal("Wolf cub\nAdult in: 1m 00s", Look());
         }
 
