@@ -33,6 +33,10 @@ public partial class ZNet : MonoBehaviour
     private void Update()
     {
         UpdateNetTime(Time.deltaTime);
+        if (ZRoutedRpc.instance != null)
+        {
+            ZRoutedRpc.instance.Deliver(this);
+        }
     }
 
     private void OnDestroy()
@@ -146,9 +150,10 @@ public partial class ZNetPeer
 }
 
 /// <summary>
-/// Routed calls by method name. All peers share this process, so a call addressed to everybody,
-/// to this process's uid, or (when this process is the server) to the server reaches the handlers
-/// registered here with the sender's uid. Calls addressed to another uid are kept in m_sent.
+/// Routed calls by method name. All peers share this process, so a call addressed to everybody
+/// or to this process's uid runs the handlers registered here at once with the sender's uid. A call
+/// addressed to another peer (a routed call or an object's call) waits until ZNet's next frame
+/// delivers it as that peer. Routed calls addressed to another uid are also kept in m_sent.
 /// </summary>
 public partial class ZRoutedRpc
 {
@@ -158,6 +163,9 @@ public partial class ZRoutedRpc
 
     public readonly List<RoutedRPCData> m_sent = new List<RoutedRPCData>();
     private readonly Dictionary<string, Action<long, object[]>> m_functions = new Dictionary<string, Action<long, object[]>>();
+    private List<(long target, Action handle)> m_pending = new List<(long target, Action handle)>();
+    private long m_homeUid;
+    private bool m_homeIsServer;
 
     public class RoutedRPCData
     {
@@ -198,11 +206,14 @@ public partial class ZRoutedRpc
         m_functions[name] = (sender, p) => f(sender, Arg<T>(p[0]), Arg<U>(p[1]), Arg<V>(p[2]));
     }
 
-    /// <summary>Without a target the call goes to the server.</summary>
+    /// <summary>
+    /// Without a target the call goes to the server: the server peer, this process when it
+    /// delivers as another peer while it is the server itself, or else this process.
+    /// </summary>
     public void InvokeRoutedRPC(string methodName, params object[] parameters)
     {
         ZNetPeer server = ZNet.instance != null ? ZNet.instance.GetServerPeer() : null;
-        long target = server != null ? server.m_uid : ZNet.GetUID();
+        long target = server != null ? server.m_uid : m_homeUid != 0L && m_homeIsServer ? m_homeUid : ZNet.GetUID();
         InvokeRoutedRPC(target, methodName, parameters);
     }
 
@@ -217,6 +228,53 @@ public partial class ZRoutedRpc
         {
             m_sent.Add(new RoutedRPCData { m_senderPeerID = self, m_targetPeerID = targetPeerID, m_methodName = methodName, m_parameters = parameters });
         }
+        if (targetPeerID != Everybody && targetPeerID != self)
+        {
+            Post(targetPeerID, () => HandleRoutedRPC(self, methodName, parameters));
+        }
+    }
+
+    /// <summary>Queues a call for another peer; the next frame's Deliver runs it as that peer.</summary>
+    internal void Post(long targetPeerID, Action handle)
+    {
+        m_pending.Add((targetPeerID, handle));
+    }
+
+    /// <summary>
+    /// Runs the calls queued for other peers before this frame, each as its target: the session
+    /// uid is the target's, and this is the server while it runs when the target peer is the
+    /// server, or is this process while it is the server; both are put back after. Calls to a uid
+    /// that is neither a connected peer nor this process are lost, as over the wire. What the
+    /// handlers send to other peers goes out on the next frame.
+    /// </summary>
+    internal void Deliver(ZNet net)
+    {
+        List<(long target, Action handle)> due = m_pending;
+        m_pending = new List<(long target, Action handle)>();
+        long home = ZDOMan.GetSessionID();
+        bool homeIsServer = net.m_isServer;
+        foreach ((long target, Action handle) call in due)
+        {
+            ZNetPeer peer = net.GetPeer(call.target);
+            if (peer == null && call.target != home)
+            {
+                continue;
+            }
+            ZDOMan.SetSessionID(call.target);
+            net.m_isServer = peer != null ? peer.m_server : homeIsServer;
+            m_homeUid = home;
+            m_homeIsServer = homeIsServer;
+            try
+            {
+                call.handle();
+            }
+            finally
+            {
+                ZDOMan.SetSessionID(home);
+                net.m_isServer = homeIsServer;
+                m_homeUid = 0L;
+            }
+        }
     }
 
     /// <summary>
@@ -227,16 +285,21 @@ public partial class ZRoutedRpc
     public void HandleRoutedRPC(long sender, string methodName, params object[] parameters)
     {
         Action<long, object[]> handler;
-        if (!m_functions.TryGetValue(methodName, out handler))
+        if (m_functions.TryGetValue(methodName, out handler))
         {
-            return;
+            handler(sender, Received(parameters));
         }
+    }
+
+    /// <summary>The parameters as they arrive over the wire: packages as fresh copies.</summary>
+    internal static object[] Received(object[] parameters)
+    {
         object[] received = new object[parameters.Length];
         for (int i = 0; i < parameters.Length; i++)
         {
             ZPackage package = parameters[i] as ZPackage;
             received[i] = package != null ? new ZPackage(package.GetArray()) : parameters[i];
         }
-        handler(sender, received);
+        return received;
     }
 }

@@ -431,16 +431,33 @@ public partial class ZNetView : MonoBehaviour
 
     /// <summary>
     /// Every copy of the object lives in this process, so a call to everybody (0) or to this
-    /// process's uid runs the handler here with this process as sender; calls to other uids
-    /// are not delivered.
+    /// process's uid runs the handler here at once with this process as sender; a call to another
+    /// uid is delivered to that peer in the next frame (see ZRoutedRpc.Deliver).
     /// </summary>
     public void InvokeRPC(long targetID, string method, params object[] parameters)
     {
-        Action<long, object[]> handler;
         long self = ZNet.GetUID();
-        if (IsValid() && (targetID == 0L || targetID == self) && m_functions.TryGetValue(method, out handler))
+        if (!IsValid())
         {
-            handler(self, parameters);
+            return;
+        }
+        if (targetID == 0L || targetID == self)
+        {
+            HandleRPC(self, method, parameters);
+        }
+        else if (ZRoutedRpc.instance != null)
+        {
+            ZRoutedRpc.instance.Post(targetID, () => HandleRPC(self, method, ZRoutedRpc.Received(parameters)));
+        }
+    }
+
+    /// <summary>Runs the object's handler for method as a call from sender, while the object is still in the world.</summary>
+    private void HandleRPC(long sender, string method, object[] parameters)
+    {
+        Action<long, object[]> handler;
+        if (this != null && IsValid() && m_functions.TryGetValue(method, out handler))
+        {
+            handler(sender, parameters);
         }
     }
 

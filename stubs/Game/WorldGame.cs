@@ -4,7 +4,8 @@ using UnityEngine;
 
 /// <summary>
 /// The running game: holds the player profile, spawns the local player at a spawn point when a
-/// (re)spawn is requested, and lets the server skip the night once everybody is in bed.
+/// (re)spawn is requested, lets the server skip the night once everybody is in bed and gets every
+/// player up after.
 /// </summary>
 public partial class Game : MonoBehaviour
 {
@@ -150,13 +151,15 @@ public partial class Game : MonoBehaviour
         }
     }
 
-    /// <summary>The night is over: the local player gets up.</summary>
+    /// <summary>The night is over: every player in bed gets up.</summary>
     public void SleepStop()
     {
-        Player player = Player.m_localPlayer;
-        if (player != null && player.IsSleeping())
+        foreach (Player player in Player.GetAllPlayers())
         {
-            player.SetSleeping(false);
+            if (player != null && player.IsSleeping())
+            {
+                player.SetSleeping(false);
+            }
         }
     }
 }

@@ -18,7 +18,7 @@ namespace EncounterQoL.Tests
     public sealed class InventorySharedChestTests : IDisposable
     {
         private const string HarmonyId = "com.taltavia.encounterqol.sharedchests";
-        private const long Owner = 999L;
+        private const long Owner = 1001L;
         private readonly PluginFixture _plugin;
         private readonly InventoryScene _scene = new InventoryScene();
         private readonly ItemDrop _wood;
@@ -67,7 +67,7 @@ namespace EncounterQoL.Tests
             Assert.Equal(0, _scene.Bag.CountItems("$item_wood"));
             Assert.False(_scene.Player.Pickup(onTheGround.gameObject, true, false));
 
-            InventoryScene.AnswerAsOwner(Owner);
+            EngineHost.RunFrames(2);
 
             Assert.Equal(10, _scene.Bag.GetItemAt(2, 1).m_stack);
             Assert.Equal(0, chest.GetInventory().CountItems("$item_wood"));
@@ -89,7 +89,7 @@ namespace EncounterQoL.Tests
             Assert.True(block.IsSlotBlocked(new Vector2i(0, 0)) && block.IsSlotBlocked(new Vector2i(3, 1)));
             Assert.NotNull(chest.GetInventory().GetItemAt(0, 0));
 
-            InventoryScene.AnswerAsOwner(Owner);
+            EngineHost.RunFrames(2);
 
             Assert.Null(chest.GetInventory().GetItemAt(0, 0));
             Assert.Equal(10, chest.GetInventory().GetItemAt(3, 1).m_stack);

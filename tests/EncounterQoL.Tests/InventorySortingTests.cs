@@ -126,7 +126,7 @@ namespace EncounterQoL.Tests
         [Fact]
         public void AChestAnotherPeerOwnsIsSortedOneRequestedMoveAtATime()
         {
-            Container chest = _scene.ChestOpenedFromOwner(999L);
+            Container chest = _scene.ChestOpenedFromOwner(1001L);
             InventoryScene.Put(chest.GetInventory(), _wood, 10, 0, 1);
             InventoryScene.Put(chest.GetInventory(), _stone, 5, 4, 1);
             InventoryScene.Put(chest.GetInventory(), _wood, 20, 2, 0);
@@ -135,15 +135,14 @@ namespace EncounterQoL.Tests
 
             Assert.Contains("Sorting shared container...", _scene.Hud.m_messages);
             Assert.Single(MultiUserChest.InventoryPreview.PackageChanges[chest.GetInventory()]);
-            for (int i = 0; i < 10 && _scene.LastMessage != "Container sorted."; i++)
+            for (int i = 0; i < 20 && _scene.LastMessage != "Container sorted."; i++)
             {
-                InventoryScene.AnswerAsOwner(999L);
                 EngineHost.RunFrames(1);
             }
             Assert.Equal("Container sorted.", _scene.LastMessage);
             Assert.Equal(5, chest.GetInventory().GetItemAt(0, 0).m_stack);
             Assert.Equal(30, chest.GetInventory().GetItemAt(1, 0).m_stack);
-            Assert.Equal(999L, chest.m_nview.GetZDO().GetOwner());
+            Assert.Equal(1001L, chest.m_nview.GetZDO().GetOwner());
         }
     }
 }

@@ -87,42 +87,18 @@ namespace EncounterQoL.Tests
         }
 
         /// <summary>
-        /// A chest that another peer owns and has open, as this process sees it once the owner
-        /// granted the local player's request to open it.
+        /// A chest that another peer owns and has open, opened here by the local player's use: the
+        /// request goes to the owner and its grant comes back in the frames that follow.
         /// </summary>
         public Container ChestOpenedFromOwner(long owner)
         {
             Container chest = Chest(new Vector3(2f, 0f, 0f));
+            ZNet.instance.m_peers.Add(new ZNetPeer(owner, "Owner", false));
             chest.m_nview.GetZDO().SetOwner(owner);
             chest.m_nview.GetZDO().Set(ZDOVars.s_inUse, 1);
-            chest.RPC_OpenResponse(owner, true);
+            chest.Interact(Player, false, false);
+            EngineHost.RunFrames(2);
             return chest;
-        }
-
-        /// <summary>
-        /// Plays the chest owner's part: every chest request sent to the owner is handled as that
-        /// peer, and its answer is delivered back here.
-        /// </summary>
-        public static void AnswerAsOwner(long owner)
-        {
-            ZRoutedRpc rpc = ZRoutedRpc.instance;
-            long self = ZNet.GetUID();
-            foreach (ZRoutedRpc.RoutedRPCData request in rpc.m_sent.Where(c => c.m_methodName == "MUC_ItemRequest" && c.m_targetPeerID == owner).ToList())
-            {
-                rpc.m_sent.Remove(request);
-                ZDOMan.SetSessionID(owner);
-                try
-                {
-                    rpc.HandleRoutedRPC(self, request.m_methodName, request.m_parameters);
-                }
-                finally
-                {
-                    ZDOMan.SetSessionID(self);
-                }
-                ZRoutedRpc.RoutedRPCData answer = rpc.m_sent.Last(c => c.m_methodName == "MUC_ItemResponse");
-                rpc.m_sent.Remove(answer);
-                rpc.HandleRoutedRPC(owner, answer.m_methodName, answer.m_parameters);
-            }
         }
 
         /// <summary>The plug-in's own running module of that name.</summary>

@@ -147,9 +147,10 @@ namespace EncounterQoL.Tests
             Assert.Equal("Sleep Vote - 30s\n[Enter] YES     [Backspace] NO\nNo response = YES", VoteText(hud));
 
             Input.PressKey(KeyCode.Return);
-            EngineHost.RunFrames(2);
+            EngineHost.RunFrames(6);
 
             Assert.True(_scene.Net.GetTimeSeconds() >= 300.0);
+            Assert.DoesNotContain(Player.GetAllPlayers(), p => p.IsSleeping());
             Assert.Null(VoteText(hud));
         }
 

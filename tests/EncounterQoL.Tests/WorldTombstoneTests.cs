@@ -59,12 +59,15 @@ namespace EncounterQoL.Tests
             Assert.Equal(3, InGrave());
 
             _game.m_playerProfile.m_playerID = 101L;
+            _scene.Net.m_peers.Add(new ZNetPeer(2L, "Holder", false));
+            _grave.m_nview.GetZDO().SetOwner(2L);
             Inventory bag = _player.GetInventory();
             for (int i = 0; i < 200 && bag.AddItem(WorldScene.Item("$item_stone" + i, 1)); i++)
             {
             }
             bag.RemoveItem(bag.GetAllItems().Last());
             Assert.True(_grave.Interact(_player, false, false));
+            EngineHost.RunFrames(2);
 
             Assert.Equal(5, _player.GetInventory().CountItems("$item_wood"));
             Assert.Equal(0, InGrave());
