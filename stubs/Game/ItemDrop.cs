@@ -1,4 +1,5 @@
 // Stand-in for the game's dropped item and its item data (not the real game code): a world object that holds one ItemData, saves it to its ZDO and hands it to whoever picks it up.
+using System;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -165,6 +166,8 @@ public partial class ItemDrop : MonoBehaviour, Hoverable
         item.m_spawnTime = Time.time;
     }
 
+    /// <summary>The item itself: serializable, so each copy of a drop gets its own; m_shared is shared by every copy.</summary>
+    [Serializable]
     public partial class ItemData
     {
         public SharedData m_shared = new SharedData();

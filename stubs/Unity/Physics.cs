@@ -167,12 +167,19 @@ namespace UnityEngine
             return count;
         }
 
+        // The (trigger, other) pairs that overlapped at the last physics step.
+        private static List<KeyValuePair<Collider, Collider>> s_overlaps = new List<KeyValuePair<Collider, Collider>>();
+
         /// <summary>
         /// The trigger part of a physics step: the running scripts on each enabled trigger collider get
-        /// OnTriggerStay(other) for every other enabled collider whose bounds overlap it.
+        /// OnTriggerEnter(other) when another enabled collider's bounds begin to overlap it, OnTriggerStay(other)
+        /// every step they overlap (the first included), and OnTriggerExit(other) when they no longer do, also
+        /// when either side is disabled, deactivated or destroyed (a destroyed trigger's scripts hear nothing).
         /// </summary>
         internal static void SimulateTriggers()
         {
+            List<KeyValuePair<Collider, Collider>> ended = s_overlaps;
+            s_overlaps = new List<KeyValuePair<Collider, Collider>>();
             List<Collider> colliders = LiveColliders(~0);
             foreach (Collider trigger in colliders)
             {
@@ -180,22 +187,41 @@ namespace UnityEngine
                 {
                     continue;
                 }
-                Bounds a = trigger.bounds;
                 foreach (Collider other in colliders)
                 {
+                    Bounds a = trigger.bounds;
                     Bounds b = other.bounds;
-                    if (other.gameObject == trigger.gameObject || !other.gameObject.activeInHierarchy
+                    if (trigger.m_destroyed || other.m_destroyed || other.gameObject == trigger.gameObject || !other.gameObject.activeInHierarchy
                         || a.min.x > b.max.x || a.max.x < b.min.x || a.min.y > b.max.y || a.max.y < b.min.y || a.min.z > b.max.z || a.max.z < b.min.z)
                     {
                         continue;
                     }
-                    foreach (MonoBehaviour behaviour in trigger.GetComponents<MonoBehaviour>())
+                    if (ended.RemoveAll(pair => ReferenceEquals(pair.Key, trigger) && ReferenceEquals(pair.Value, other)) == 0)
                     {
-                        if (behaviour.m_started && behaviour.m_enabledState && !behaviour.m_destroyed)
-                        {
-                            behaviour.SendEngineMessage("OnTriggerStay", other);
-                        }
+                        SendTriggerMessage(trigger, "OnTriggerEnter", other);
                     }
+                    s_overlaps.Add(new KeyValuePair<Collider, Collider>(trigger, other));
+                    SendTriggerMessage(trigger, "OnTriggerStay", other);
+                }
+            }
+            foreach (KeyValuePair<Collider, Collider> pair in ended)
+            {
+                SendTriggerMessage(pair.Key, "OnTriggerExit", pair.Value);
+            }
+        }
+
+        /// <summary>Sends the message to the running scripts on the trigger's object.</summary>
+        private static void SendTriggerMessage(Collider trigger, string message, Collider other)
+        {
+            if (trigger.m_destroyed)
+            {
+                return;
+            }
+            foreach (MonoBehaviour behaviour in trigger.GetComponents<MonoBehaviour>())
+            {
+                if (behaviour.m_started && behaviour.m_enabledState && !behaviour.m_destroyed)
+                {
+                    behaviour.SendEngineMessage(message, other);
                 }
             }
         }

@@ -205,41 +205,35 @@ namespace EncounterQoL.Tests
             Assert.Equal(new[] { 1f, 1f, 0.4f }, new[] { Health(hovered), Health(near), Health(far) });
         }
 
-        [Theory]
-        [InlineData("Ship", "items", true, "Boat must be empty to repair.")]
-        [InlineData("Vagon", "items", false, "Cart must be empty to dismantle.")]
-        [InlineData("Ship", "aboard", false, "Boat cannot be dismantled while a player is aboard.")]
-        [InlineData("Vagon", "attached", false, "Cart must be detached before dismantling.")]
-        public void AreaRepair_LoadedOrOccupiedVehiclesCannotBeRepairedOrDismantled(string vehicle, string state, bool repair, string message)
+        /// <summary>A boat or cart piece in front of the player with an empty hold, still inactive.</summary>
+        private GameObject Vehicle<T>() where T : MonoBehaviour
         {
-            ItemDrop.ItemData hammer = Hammer();
-            GameObject go = _scene.Add(vehicle, new Vector3(0f, 0.5f, 2f));
+            GameObject go = _scene.Add(typeof(T).Name, new Vector3(0f, 0.5f, 2f));
             go.AddComponent<ZNetView>();
             go.AddComponent<BoxCollider>();
             go.AddComponent<Piece>().SetCreator(1L);
             go.AddComponent<WearNTear>();
-            Container hold = new GameObject("Hold").AddComponent<Container>();
-            hold.transform.SetParent(go.transform, false);
-            if (vehicle == "Ship")
+            new GameObject("Hold").AddComponent<Container>().transform.SetParent(go.transform, false);
+            go.AddComponent<T>();
+            return go;
+        }
+
+        [Theory]
+        [InlineData("Ship", "items", true, "Boat must be empty to repair.")]
+        [InlineData("Vagon", "items", false, "Cart must be empty to dismantle.")]
+        [InlineData("Vagon", "attached", false, "Cart must be detached before dismantling.")]
+        public void AreaRepair_LoadedOrOccupiedVehiclesCannotBeRepairedOrDismantled(string vehicle, string state, bool repair, string message)
+        {
+            ItemDrop.ItemData hammer = Hammer();
+            GameObject go = vehicle == "Ship" ? Vehicle<Ship>() : Vehicle<Vagon>();
+            if (state == "attached")
             {
-                Ship ship = go.AddComponent<Ship>();
-                if (state == "aboard")
-                {
-                    ship.m_players.Add(_scene.Player);
-                }
-            }
-            else
-            {
-                Vagon cart = go.AddComponent<Vagon>();
-                if (state == "attached")
-                {
-                    cart.m_attachedObject = _scene.Player.gameObject;
-                }
+                go.GetComponent<Vagon>().m_attachedObject = _scene.Player.gameObject;
             }
             FarmingScene.Activate(go);
             if (state == "items")
             {
-                hold.GetInventory().AddItem(_scene.Item("Wood", "$item_wood").m_itemData.Clone());
+                go.GetComponentInChildren<Container>().GetInventory().AddItem(_scene.Item("Wood", "$item_wood").m_itemData.Clone());
             }
             Damage(go);
             EngineHost.RunFrames(1);
@@ -256,6 +250,30 @@ namespace EncounterQoL.Tests
             Assert.Equal(message, _scene.LastMessage);
             Assert.True(go != null);
             Assert.Equal(0.4f, Health(go));
+        }
+
+        [Fact]
+        public void AreaRepair_ABoatCannotBeDismantledWhileAPlayerIsAboard()
+        {
+            Hammer();
+            GameObject boat = Vehicle<Ship>();
+            BoxCollider deck = boat.AddComponent<BoxCollider>();
+            deck.isTrigger = true;
+            deck.size = new Vector3(2f, 2f, 2f);
+            FarmingScene.Activate(boat);
+            _scene.Player.gameObject.AddComponent<CapsuleCollider>();
+
+            _scene.Player.transform.position = new Vector3(0f, 0f, 1.5f);
+            EngineHost.RunFrames(1);
+            _scene.Press(KeyCode.Mouse1);
+            Assert.True(boat.GetComponent<Ship>().HasPlayerOnboard());
+            Assert.Equal("Boat cannot be dismantled while a player is aboard.", _scene.LastMessage);
+
+            _scene.Player.transform.position = Vector3.zero;
+            EngineHost.RunFrames(1);
+            _scene.Press(KeyCode.Mouse1);
+
+            Assert.True(boat == null);
         }
 
         // ---- comfort ----

@@ -171,6 +171,14 @@ namespace EncounterQoL.Tests
             Assert.NotEqual(Centre + Vector3.right, stone.transform.position);
         }
 
+        /// <summary>An item prefab whose copies auto-pickup finds.</summary>
+        private GameObject Loot(string name)
+        {
+            ItemDrop prefab = Item(name, name);
+            prefab.gameObject.AddComponent<BoxCollider>().size = Vector3.one * 0.2f;
+            return prefab.gameObject;
+        }
+
         private static Pickable Plant(Vector3 position, GameObject berries)
         {
             GameObject go = new GameObject("RaspberryBush");
@@ -182,29 +190,39 @@ namespace EncounterQoL.Tests
             return pickable;
         }
 
+        private static void Hive(Vector3 position, int honey, GameObject honeyPrefab)
+        {
+            GameObject go = new GameObject("Beehive");
+            go.transform.position = position;
+            go.AddComponent<ZNetView>().GetZDO().Set(ZDOVars.s_level, honey);
+            go.AddComponent<Beehive>().m_honeyItem = honeyPrefab.GetComponent<ItemDrop>();
+        }
+
         [Theory]
-        [InlineData(true)]
-        [InlineData(false)]
-        public void MassGather_ShiftPickAlsoGathersPlantsAndHivesWithinSixMetres(bool shift)
+        [InlineData(true, 3, 5)]
+        [InlineData(false, 1, 0)]
+        public void MassGather_ShiftPickAlsoGathersPlantsAndHivesWithinSixMetres(bool shift, int berries, int honey)
         {
             Make<ZNet>("ZNet");
             Player player = LocalPlayer();
-            GameObject berries = Make<ItemDrop>("Raspberry").gameObject;
-            Pickable picked = Plant(Vector3.zero, berries);
-            Pickable near = Plant(new Vector3(4f, 0f, 0f), berries);
-            Pickable far = Plant(new Vector3(8f, 0f, 0f), berries);
-            GameObject hiveObject = new GameObject("Beehive");
-            hiveObject.transform.position = new Vector3(0f, 0f, 5f);
-            hiveObject.AddComponent<ZNetView>().GetZDO().Set(ZDOVars.s_level, 2);
-            Beehive hive = hiveObject.AddComponent<Beehive>();
+            GameObject raspberry = Loot("Raspberry");
+            GameObject honeyPrefab = Loot("Honey");
+            Pickable picked = Plant(Vector3.zero, raspberry);
+            Pickable near = Plant(new Vector3(4f, 0f, 0f), raspberry);
+            Plant(new Vector3(0f, 0f, -4f), raspberry);
+            Pickable far = Plant(new Vector3(8f, 0f, 0f), raspberry);
+            Hive(new Vector3(0f, 0f, 5f), 2, honeyPrefab);
+            Hive(new Vector3(-5f, 0f, 0f), 3, honeyPrefab);
             Input.SetKey(KeyCode.LeftShift, shift);
 
             Assert.Contains("[<color=yellow><b>Shift + E</b></color>] Mass Gather (6m)", near.GetHoverText());
             Assert.True(picked.Interact(player, false, false));
+            Input.SetKey(KeyCode.LeftShift, false);
+            EngineHost.RunFrames(50);
 
-            Assert.Equal(shift, near.m_picked);
             Assert.False(far.m_picked);
-            Assert.Equal(shift ? 0 : 2, hive.GetHoneyLevel());
+            Assert.Equal(berries, player.GetInventory().CountItems("Raspberry"));
+            Assert.Equal(honey, player.GetInventory().CountItems("Honey"));
         }
 
         private static Rigidbody FloatingItem(Vector3 position)

@@ -18,7 +18,7 @@ namespace EncounterQoL.Tests
         public WorldPortalTests()
         {
             _messages = _scene.Add<MessageHud>("MessageHud");
-            _player = _scene.AddPlayer(1L, "Host", Vector3.zero);
+            _player = _scene.AddPlayer(1L, "Host", new Vector3(0f, 0f, -5f));
             EngineHost.RunFrames(1);
         }
 
@@ -27,11 +27,11 @@ namespace EncounterQoL.Tests
             _scene.Dispose();
         }
 
-        private TeleportWorld Portal(string name, Vector3 position)
+        /// <summary>The player walks into the portal and through it.</summary>
+        private void WalkThrough(TeleportWorld portal)
         {
-            TeleportWorld portal = _scene.AddAt("Portal", position, typeof(ZNetView), typeof(TeleportWorld)).GetComponent<TeleportWorld>();
-            portal.m_nview.GetZDO().Set(ZDOVars.s_tag, name);
-            return portal;
+            _player.transform.position = portal.transform.position;
+            EngineHost.RunFrames(1);
         }
 
         private static Text[] Texts()
@@ -42,9 +42,9 @@ namespace EncounterQoL.Tests
         [Fact]
         public void ShiftUseListsNamedPortalsAndChoosingOneLinksBoth()
         {
-            TeleportWorld home = Portal("Home", Vector3.zero);
-            TeleportWorld mine = Portal("Mine", new Vector3(500f, 0f, 0f));
-            Portal("Farm", new Vector3(0f, 0f, 500f));
+            TeleportWorld home = _scene.Portal("Home", Vector3.zero);
+            TeleportWorld mine = _scene.Portal("Mine", new Vector3(500f, 0f, 0f));
+            _scene.Portal("Farm", new Vector3(0f, 0f, 500f));
 
             Input.SetKey(KeyCode.LeftShift, true);
             bool used = home.Interact(_player, false, false);
@@ -62,16 +62,17 @@ namespace EncounterQoL.Tests
             Assert.DoesNotContain(Texts(), t => t.text == "Portal Destinations");
             Assert.Contains("Connected to:</color> Mine", home.GetHoverText());
             Assert.Contains("Connected to:</color> Home", mine.GetHoverText());
-            home.Teleport(_player);
-            Assert.Equal(new Vector3(500f, 1f, 1f), _player.m_teleportTargetPos);
+            WalkThrough(home);
+            EngineHost.RunFrames((int)(2f / EngineHost.FrameSeconds));
+            Assert.Equal(new Vector3(500f, 1f, 1f), _player.transform.position);
         }
 
         [Fact]
         public void APortalSharingItsTagWithAnotherKeepsTheGamesLinkAndOffersNoList()
         {
-            TeleportWorld home = Portal("Pair", Vector3.zero);
-            Portal("Pair", new Vector3(500f, 0f, 0f));
-            Portal("Mine", new Vector3(0f, 0f, 500f));
+            TeleportWorld home = _scene.Portal("Pair", Vector3.zero);
+            _scene.Portal("Pair", new Vector3(500f, 0f, 0f));
+            _scene.Portal("Mine", new Vector3(0f, 0f, 500f));
 
             Input.SetKey(KeyCode.LeftShift, true);
             bool used = home.Interact(_player, false, false);
@@ -87,7 +88,7 @@ namespace EncounterQoL.Tests
         {
             _scene.Net.m_isServer = false;
             _scene.Net.m_peers.Add(new ZNetPeer(9L, "Server", true));
-            TeleportWorld home = Portal("Home", Vector3.zero);
+            TeleportWorld home = _scene.Portal("Home", Vector3.zero);
             EngineHost.RunFrames(1);
 
             home.SetText("Lodge");
@@ -106,8 +107,8 @@ namespace EncounterQoL.Tests
         {
             ConfigEntry<bool> setting = (ConfigEntry<bool>)Chainloader.PluginInfos["com.taltavia.encounterqol"].Instance.Config
                 .First(e => e.Key.Section == "Portals" && e.Key.Key == "Anything Through Portals").Value;
-            TeleportWorld home = Portal("Pair", Vector3.zero);
-            Portal("Pair", new Vector3(500f, 0f, 0f));
+            TeleportWorld home = _scene.Portal("Pair", Vector3.zero);
+            _scene.Portal("Pair", new Vector3(500f, 0f, 0f));
             ItemDrop.ItemData ore = WorldScene.Item("$item_copperore", 1);
             ore.m_shared.m_teleportable = false;
             _player.GetInventory().AddItem(ore);
@@ -116,7 +117,7 @@ namespace EncounterQoL.Tests
             setting.Value = anything;
             try
             {
-                home.Teleport(_player);
+                WalkThrough(home);
             }
             finally
             {

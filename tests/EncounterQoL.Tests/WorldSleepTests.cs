@@ -39,6 +39,18 @@ namespace EncounterQoL.Tests
             return go;
         }
 
+        /// <summary>A portal with the tag; its trigger is thinner than the exit distance, so one arriving is not sent back.</summary>
+        public TeleportWorld Portal(string tag, Vector3 position)
+        {
+            GameObject go = AddAt("Portal", position, typeof(ZNetView), typeof(TeleportWorld), typeof(BoxCollider));
+            BoxCollider trigger = go.GetComponent<BoxCollider>();
+            trigger.isTrigger = true;
+            trigger.size = new Vector3(2f, 2f, 0.5f);
+            TeleportWorld portal = go.GetComponent<TeleportWorld>();
+            portal.m_nview.GetZDO().Set(ZDOVars.s_tag, tag);
+            return portal;
+        }
+
         /// <summary>A prefab: active itself, kept asleep under an inactive holder, so its copies wake.</summary>
         public GameObject Prefab(string name, params Type[] components)
         {
@@ -63,10 +75,10 @@ namespace EncounterQoL.Tests
             return item;
         }
 
-        /// <summary>A player whose ZDO belongs to uid; uid 1 is this process's own player.</summary>
+        /// <summary>A player with a body (a capsule, which triggers see) whose ZDO belongs to uid; uid 1 is this process's own player.</summary>
         public Player AddPlayer(long uid, string name, Vector3 position)
         {
-            GameObject go = new GameObject(name, typeof(ZNetView), typeof(Player));
+            GameObject go = new GameObject(name, typeof(ZNetView), typeof(Player), typeof(CapsuleCollider));
             go.transform.position = position;
             Track(go);
             Player player = go.GetComponent<Player>();

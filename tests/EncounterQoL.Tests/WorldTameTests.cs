@@ -111,13 +111,12 @@ namespace EncounterQoL.Tests
             MonsterAI wolf = Creature("Wolf", new Vector3(2f, 0f, 0f), true);
             MonsterAI stay = Creature("Boar", new Vector3(3f, 0f, 0f), true);
             wolf.SetFollowTarget(_player.gameObject);
-            TeleportWorld home = _scene.AddAt("Portal", Vector3.zero, typeof(ZNetView), typeof(TeleportWorld)).GetComponent<TeleportWorld>();
-            TeleportWorld away = _scene.AddAt("Portal", new Vector3(500f, 0f, 0f), typeof(ZNetView), typeof(TeleportWorld)).GetComponent<TeleportWorld>();
-            home.m_nview.GetZDO().Set(ZDOVars.s_tag, "Pair");
-            away.m_nview.GetZDO().Set(ZDOVars.s_tag, "Pair");
+            _scene.Portal("Pair", new Vector3(0f, 0f, 3f));
+            _scene.Portal("Pair", new Vector3(500f, 0f, 0f));
             EngineHost.RunFrames((int)(0.6f / EngineHost.FrameSeconds));
 
-            home.Teleport(_player);
+            _player.transform.position = new Vector3(0f, 0f, 3f);
+            EngineHost.RunFrames(1);
 
             Assert.True(_player.IsTeleporting());
             Assert.Equal(new Vector3(496f, 1f, 5f), wolf.transform.position);

@@ -85,7 +85,6 @@ namespace EncounterQoL.Tests
             GameObject ledge = _scene.AddAt("Ladder", new Vector3(0f, 0f, 1f), typeof(BoxCollider), typeof(AutoJumpLedge));
             ledge.GetComponent<BoxCollider>().isTrigger = true;
             Player player = _scene.AddPlayer(1L, "Climber", Vector3.zero);
-            player.gameObject.AddComponent<CapsuleCollider>();
             player.transform.rotation = Quaternion.Euler(0f, facing, 0f);
             player.m_walk = true;
             player.SetMoveDir(Vector3.forward);
