@@ -164,8 +164,8 @@ public partial class ZRoutedRpc
     public readonly List<RoutedRPCData> m_sent = new List<RoutedRPCData>();
     private readonly Dictionary<string, Action<long, object[]>> m_functions = new Dictionary<string, Action<long, object[]>>();
     private List<(long target, Action handle)> m_pending = new List<(long target, Action handle)>();
-    private long m_homeUid;
-    private bool m_homeIsServer;
+    // This process's uid while it delivers calls as other peers and is the server itself, else 0.
+    private long m_deliveringServerUid;
 
     public class RoutedRPCData
     {
@@ -213,7 +213,7 @@ public partial class ZRoutedRpc
     public void InvokeRoutedRPC(string methodName, params object[] parameters)
     {
         ZNetPeer server = ZNet.instance != null ? ZNet.instance.GetServerPeer() : null;
-        long target = server != null ? server.m_uid : m_homeUid != 0L && m_homeIsServer ? m_homeUid : ZNet.GetUID();
+        long target = server != null ? server.m_uid : m_deliveringServerUid != 0L ? m_deliveringServerUid : ZNet.GetUID();
         InvokeRoutedRPC(target, methodName, parameters);
     }
 
@@ -224,13 +224,13 @@ public partial class ZRoutedRpc
         {
             HandleRoutedRPC(self, methodName, parameters);
         }
+        else
+        {
+            Post(targetPeerID, () => HandleRoutedRPC(self, methodName, parameters));
+        }
         if (targetPeerID != self)
         {
             m_sent.Add(new RoutedRPCData { m_senderPeerID = self, m_targetPeerID = targetPeerID, m_methodName = methodName, m_parameters = parameters });
-        }
-        if (targetPeerID != Everybody && targetPeerID != self)
-        {
-            Post(targetPeerID, () => HandleRoutedRPC(self, methodName, parameters));
         }
     }
 
@@ -253,6 +253,7 @@ public partial class ZRoutedRpc
         m_pending = new List<(long target, Action handle)>();
         long home = ZDOMan.GetSessionID();
         bool homeIsServer = net.m_isServer;
+        m_deliveringServerUid = homeIsServer ? home : 0L;
         foreach ((long target, Action handle) call in due)
         {
             ZNetPeer peer = net.GetPeer(call.target);
@@ -262,8 +263,6 @@ public partial class ZRoutedRpc
             }
             ZDOMan.SetSessionID(call.target);
             net.m_isServer = peer != null ? peer.m_server : homeIsServer;
-            m_homeUid = home;
-            m_homeIsServer = homeIsServer;
             try
             {
                 call.handle();
@@ -272,9 +271,9 @@ public partial class ZRoutedRpc
             {
                 ZDOMan.SetSessionID(home);
                 net.m_isServer = homeIsServer;
-                m_homeUid = 0L;
             }
         }
+        m_deliveringServerUid = 0L;
     }
 
     /// <summary>

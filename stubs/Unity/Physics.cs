@@ -187,9 +187,9 @@ namespace UnityEngine
                 {
                     continue;
                 }
+                Bounds a = trigger.bounds;
                 foreach (Collider other in colliders)
                 {
-                    Bounds a = trigger.bounds;
                     Bounds b = other.bounds;
                     if (trigger.m_destroyed || other.m_destroyed || other.gameObject == trigger.gameObject || !other.gameObject.activeInHierarchy
                         || a.min.x > b.max.x || a.max.x < b.min.x || a.min.y > b.max.y || a.max.y < b.min.y || a.min.z > b.max.z || a.max.z < b.min.z)
