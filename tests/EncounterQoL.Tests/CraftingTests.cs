@@ -78,6 +78,16 @@ namespace EncounterQoL.Tests
             EngineHost.RunFrames(1);
         }
 
+        /// <summary>Opens the inventory and types the query into the recipe search box.</summary>
+        private TMP_InputField Search(string query)
+        {
+            OpenInventory();
+            TMP_InputField search = Find<TMP_InputField>("EncounterRecipeSearch");
+            search.ActivateInputField();
+            search.text = query;
+            return search;
+        }
+
         private T Find<T>(string name) where T : Component
         {
             return _gui.GetComponentsInChildren<T>(true).First(c => c.gameObject.name == name);
@@ -203,11 +213,7 @@ namespace EncounterQoL.Tests
         {
             LearnAxeAndPickaxe();
             _player.gameObject.AddComponent<PlayerController>();
-            OpenInventory();
-            TMP_InputField search = Find<TMP_InputField>("EncounterRecipeSearch");
-
-            search.ActivateInputField();
-            search.text = "axe";
+            TMP_InputField search = Search("axe");
             Input.SetKey(KeyCode.W, true);
             EngineHost.RunFrames(1);
 
@@ -225,11 +231,7 @@ namespace EncounterQoL.Tests
         public void RecipeSearch_MatchesTheStartOfAWordIgnoringCase(string query, string listed)
         {
             LearnAxeAndPickaxe();
-            OpenInventory();
-            TMP_InputField search = Find<TMP_InputField>("EncounterRecipeSearch");
-
-            search.ActivateInputField();
-            search.text = query;
+            Search(query);
 
             Assert.Equal(listed, string.Join(",", Listed()));
         }
@@ -239,10 +241,7 @@ namespace EncounterQoL.Tests
         {
             LearnAxeAndPickaxe();
             _player.gameObject.AddComponent<PlayerController>();
-            OpenInventory();
-            TMP_InputField search = Find<TMP_InputField>("EncounterRecipeSearch");
-            search.ActivateInputField();
-            search.text = "axe";
+            TMP_InputField search = Search("axe");
 
             search.DeactivateInputField();
             Input.SetKey(KeyCode.W, true);

@@ -15,15 +15,21 @@ namespace EncounterQoL.Tests
             _scene.Dispose();
         }
 
-        [Fact]
-        public void BowCellShowsTheCountAndIconOfItsArrows()
+        /// <summary>A bow on the first hotbar cell and that many arrows in the bag; returns the arrows.</summary>
+        private ItemDrop.ItemData BowAndArrows(int count)
         {
             ItemDrop.ItemData bow = SlotsScene.Item("bow", ItemDrop.ItemData.ItemType.Bow);
             bow.m_shared.m_ammoType = "$ammo_arrows";
             _scene.Put(bow, 0, 0);
-            ItemDrop.ItemData arrows = SlotsScene.Item("arrow", ItemDrop.ItemData.ItemType.Ammo, 37, 100);
+            ItemDrop.ItemData arrows = SlotsScene.Item("arrow", ItemDrop.ItemData.ItemType.Ammo, count, 100);
             arrows.m_shared.m_ammoType = "$ammo_arrows";
-            arrows = _scene.Put(arrows, 2, 2);
+            return _scene.Put(arrows, 2, 2);
+        }
+
+        [Fact]
+        public void BowCellShowsTheCountAndIconOfItsArrows()
+        {
+            ItemDrop.ItemData arrows = BowAndArrows(37);
 
             _scene.StartHud();
 
@@ -39,12 +45,7 @@ namespace EncounterQoL.Tests
         [InlineData(false)]
         public void CountHidesWhenTheArrowsRunOutOrThePlayerDies(bool dies)
         {
-            ItemDrop.ItemData bow = SlotsScene.Item("bow", ItemDrop.ItemData.ItemType.Bow);
-            bow.m_shared.m_ammoType = "$ammo_arrows";
-            _scene.Put(bow, 0, 0);
-            ItemDrop.ItemData arrows = SlotsScene.Item("arrow", ItemDrop.ItemData.ItemType.Ammo, 1, 100);
-            arrows.m_shared.m_ammoType = "$ammo_arrows";
-            arrows = _scene.Put(arrows, 2, 2);
+            ItemDrop.ItemData arrows = BowAndArrows(1);
             _scene.StartHud();
             Transform cell = _scene.Bar.m_elements[0].m_go.transform;
             Assert.Equal("1", SlotsScene.Text(cell, "EncounterQoL_AmmoCount"));
