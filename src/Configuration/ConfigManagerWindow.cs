@@ -55,7 +55,7 @@ namespace EncounterQoL.Configuration
         private int _recordingEndedFrame = -100;
         private KeyCode _pendingModifierKey;
 
-        internal static bool IsGameplayInputBlocked => _activeWindow != null && _activeWindow._visible;
+        internal static bool IsGameplayInputBlocked => _activeWindow != null && _activeWindow.IsVisible;
 
         /// <summary>
         /// Harmony postfix on Player.TakeInput. The parameter names __instance and __result are how
@@ -104,7 +104,7 @@ namespace EncounterQoL.Configuration
                 postfix: new HarmonyMethod(typeof(ConfigManagerWindow), nameof(PlayerTakeInputPostfix)));
         }
 
-        internal bool IsVisible => _visible;
+        internal bool IsVisible => _visible && _settings != null && _settings.Enabled.Value;
 
         /// <summary>
         /// The blocker stays up if an external block is still requested.

@@ -175,6 +175,24 @@ namespace EncounterQoL.Tests
         }
 
         [Fact]
+        public void ConfigManager_SwitchedOffWhileOpenGivesInputBackUntilSwitchedOn()
+        {
+            Player player = LocalPlayer();
+            ConfigEntry<bool> enabled = Entry<bool>("Config Manager", "Enabled");
+            Press(KeyCode.F8);
+
+            enabled.Value = false;
+            Frame();
+            bool inputWhileOff = player.TakeInput();
+            enabled.Value = true;
+            Frame();
+
+            Assert.True(inputWhileOff);
+            Assert.True(Open());
+            Assert.False(player.TakeInput());
+        }
+
+        [Fact]
         public void ConfigManager_EscapeClosesTheWindow()
         {
             Press(KeyCode.F8);
