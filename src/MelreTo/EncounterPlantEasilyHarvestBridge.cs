@@ -154,11 +154,9 @@ internal static class EncounterPlantEasilyHarvestBridge
         if (player == null || pickable == null)
             return;
 
-        // When a plant was last selected, its name is used as the registry key. If that key is not
+        // The harvested pickable's prefab name is used as the registry key. If that key is not
         // registered, nothing is replanted.
-        string prefabName = string.IsNullOrEmpty(PlacementState.LastSelectedPlantName)
-            ? Utils.GetPrefabName(pickable.gameObject)
-            : PlacementState.LastSelectedPlantName;
+        string prefabName = Utils.GetPrefabName(pickable.gameObject);
         if (!ReplantDB.Registry.TryGetValue(prefabName, out ReplantDB replantData))
             return;
 
