@@ -434,6 +434,12 @@ namespace EncounterQoL.Modules
                 return;
             }
 
+            // Keys typed into chat belong to the chat box and are not read as votes.
+            if (Chat.instance != null && Chat.instance.HasFocus())
+            {
+                return;
+            }
+
             // Either Enter key counts as yes. If yes and no are pressed in the same frame, yes
             // wins.
             bool yes = ZInput.GetKeyDown(KeyCode.Return, true) || ZInput.GetKeyDown(KeyCode.KeypadEnter, true);

@@ -128,6 +128,24 @@ public partial class Console : MonoBehaviour
     }
 }
 
+/// <summary>The chat box; it has focus while its input field is being typed in.</summary>
+public partial class Chat : MonoBehaviour
+{
+    public static Chat instance;
+
+    public TMP_InputField m_input;
+
+    private void Awake()
+    {
+        instance = this;
+    }
+
+    public bool HasFocus()
+    {
+        return m_input != null && m_input.isFocused;
+    }
+}
+
 /// <summary>The pause menu; open while its root is shown.</summary>
 public partial class Menu : MonoBehaviour
 {

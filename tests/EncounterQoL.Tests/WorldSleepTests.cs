@@ -179,6 +179,26 @@ namespace EncounterQoL.Tests
         }
 
         [Fact]
+        public void KeysTypedIntoTheChatBoxAreNotVotes()
+        {
+            Hud hud = StartVote();
+            Chat chat = _scene.Add<Chat>("Chat");
+            chat.m_input = chat.gameObject.AddComponent<TMP_InputField>();
+            chat.m_input.ActivateInputField();
+
+            Input.PressKey(KeyCode.Backspace);
+            EngineHost.RunFrames(3);
+
+            Assert.StartsWith("Sleep Vote", VoteText(hud));
+
+            chat.m_input.DeactivateInputField();
+            Input.PressKey(KeyCode.Backspace);
+            EngineHost.RunFrames(3);
+
+            Assert.Null(VoteText(hud));
+        }
+
+        [Fact]
         public void SilenceCountsAsYesWhenTheThirtySecondsRunOut()
         {
             StartVote();
