@@ -352,8 +352,8 @@ namespace EncounterQoL.Modules
                 return;
             }
 
-            bool hasQuery = !string.IsNullOrWhiteSpace(_query);
-            bool hasCategoryFilter = CraftingCategoryFilters.HasActiveFilters;
+            bool hasQuery = !string.IsNullOrWhiteSpace(_query) && __instance.InCraftTab();
+            bool hasCategoryFilter = CraftingCategoryFilters.HasActiveFilters && __instance.InCraftTab();
             bool hasNewFilter = CraftingCategoryFilters.HasNewFilter;
             // With no filter active, the game receives the original list untouched.
             if (!hasQuery && !hasCategoryFilter && !hasNewFilter)
@@ -366,7 +366,7 @@ namespace EncounterQoL.Modules
             for (int i = 0; i < recipes.Count; i++)
             {
                 Recipe recipe = recipes[i];
-                if (!CraftingCategoryFilters.MatchesActiveCategories(recipe))
+                if (hasCategoryFilter && !CraftingCategoryFilters.MatchesActiveCategories(recipe))
                 {
                     continue;
                 }

@@ -257,6 +257,33 @@ namespace EncounterQoL.Tests
             Assert.Equal(new[] { "Iron Axe", "Pickaxe" }, Listed());
         }
 
+        [Theory]
+        [InlineData("axe", null)]
+        [InlineData("", "Tools")]
+        public void RecipeSearch_SearchAndCategoryHiddenOnTheUpgradeTabDoNotFilterIt(string query, string category)
+        {
+            LearnAxeAndPickaxe();
+            foreach (string prefab in new[] { "AxeIron", "PickaxeAntler" })
+            {
+                _db.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.m_shared.m_maxQuality = 2;
+                _player.GetInventory().AddItem(prefab, 1, 1, 0, 0L, "");
+            }
+            Search(query);
+            if (category != null)
+            {
+                Find<Button>("EncounterRecipeCategory_" + category).OnPointerClick(null);
+            }
+            string[] crafting = Listed();
+
+            // The upgrade tab, as its tab button opens it.
+            _gui.m_inCraftTab = false;
+            _gui.UpdateCraftingPanel();
+            EngineHost.RunFrames(1);
+
+            Assert.Single(crafting);
+            Assert.Equal(new[] { "Iron Axe", "Pickaxe" }, Listed());
+        }
+
         [Fact]
         public void CategoryFilters_ButtonsPerCategoryToggleWithOr()
         {
