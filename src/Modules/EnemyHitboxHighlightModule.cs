@@ -25,8 +25,8 @@ internal sealed class EnemyHitboxHighlightModule : Core.IQoLModule
     private Harmony _harmony;
     private EnemyHitboxRenderBehaviour _renderBehaviour;
     /// <summary>
-    /// Filled by the Awake postfix and pruned only inside Render, where destroyed characters are
-    /// dropped lazily. Shared by every instance because Harmony postfixes are static.
+    /// Filled by the Awake postfix, which also drops destroyed characters, as does Render.
+    /// Shared by every instance because Harmony postfixes are static.
     /// </summary>
     private static readonly List<Character> TrackedCharacters = new();
 
@@ -84,6 +84,7 @@ internal sealed class EnemyHitboxHighlightModule : Core.IQoLModule
 
     private static void CharacterAwakePostfix(Character __instance)
     {
+        TrackedCharacters.RemoveAll(c => c == null);
         // Keeps each character once, even if Awake runs again on the same instance.
         if (__instance != null && !TrackedCharacters.Contains(__instance))
         {
