@@ -291,9 +291,14 @@ namespace EncounterQoL.Modules
                 return;
             }
 
+            bool droppedRefund = false;
+
             for (int i = 0; i < refunds.Count; i++)
             {
                 RefundEntry refund = refunds[i];
+                GameObject refundPrefab = db.GetItemPrefab(refund.PrefabName);
+                ItemDrop.ItemData refundData = refundPrefab.GetComponent<ItemDrop>().m_itemData;
+                int countBefore = playerInventory.CountItems(refundData.m_shared.m_name, refund.Quality);
 
                 if (playerInventory.AddItem(
                     refund.PrefabName,
@@ -306,6 +311,19 @@ namespace EncounterQoL.Modules
                     true) == null)
                 {
                     _log.LogError("Recycle return failed for " + refund.PrefabName + " x" + refund.Amount);
+
+                    // Whatever did not fit in the inventory is dropped at the player's feet.
+                    int missing = (int)refund.Amount - (playerInventory.CountItems(refundData.m_shared.m_name, refund.Quality) - countBefore);
+
+                    if (missing > 0)
+                    {
+                        ItemDrop.ItemData dropData = refundData.Clone();
+                        dropData.m_quality = refund.Quality;
+                        dropData.m_variant = refund.Variant;
+                        dropData.m_dropPrefab = refundPrefab;
+                        ItemDrop.DropItem(dropData, missing, player.transform.position + Vector3.up, Quaternion.identity);
+                        droppedRefund = true;
+                    }
                 }
             }
 
@@ -322,7 +340,8 @@ namespace EncounterQoL.Modules
                 gui.SetupDragItem(null, null, 1);
             }
 
-            ShowMessage(player, "Recycled " + craftedItemAmount + " x " + itemName);
+            ShowMessage(player, "Recycled " + craftedItemAmount + " x " + itemName
+                + (droppedRefund ? " - inventory full, some materials were dropped." : ""));
         }
 
         /// <summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -101,6 +102,29 @@ namespace EncounterQoL.Tests
             Assert.Same(arrows, _scene.Gui.m_dragItem);
             Assert.Equal(5, _scene.Gui.m_dragAmount);
             Assert.Equal("Recycled 40 x $item_arrowwood", _scene.LastMessage);
+        }
+
+        [Fact]
+        public void RecyclingIntoAFullBagDropsTheMaterialsThatDoNotFit()
+        {
+            Recipe recipe = ArrowRecipe(true);
+            ItemDrop stone = _scene.Item("Stone", ItemDrop.ItemData.ItemType.Material, 50);
+            for (int x = 0; x < _scene.Bag.GetWidth(); x++)
+            {
+                for (int y = 0; y < _scene.Bag.GetHeight(); y++)
+                {
+                    InventoryScene.Put(_scene.Bag, x == 2 && y == 1 ? recipe.m_item : stone, 45, x, y);
+                }
+            }
+            PickUp(_scene.Gui.m_playerGrid, 2, 1);
+
+            InventoryScene.Press(KeyCode.Delete);
+
+            ItemDrop[] dropped = Resources.FindObjectsOfTypeAll<ItemDrop>().Where(d => d.name.EndsWith("(Clone)")).ToArray();
+            Array.ForEach(dropped, d => _scene.Track(d.gameObject));
+            Assert.Equal(16, dropped.Where(d => d.m_itemData.m_shared.m_name == "$item_wood").Sum(d => d.m_itemData.m_stack));
+            Assert.Equal(4, dropped.Where(d => d.m_itemData.m_shared.m_name == "$item_feathers").Sum(d => d.m_itemData.m_stack));
+            Assert.Equal("Recycled 40 x $item_arrowwood - inventory full, some materials were dropped.", _scene.LastMessage);
         }
 
         [Theory]
