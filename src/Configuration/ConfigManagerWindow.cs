@@ -327,7 +327,7 @@ namespace EncounterQoL.Configuration
 
         private void OnGUI()
         {
-            if (!_visible || _settings == null || !_settings.Enabled.Value) return;
+            if (!IsVisible) return;
             EnsureStyles();
             HandleKeybindRecording();
             // Reapplied on every GUI event so the cursor stays free while the window is shown.
