@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.IO.Compression;
 using System.Reflection;
 using BepInEx;
 using BepInEx.Configuration;
@@ -35,6 +36,11 @@ namespace EncounterQoL.Modules
         /// 2,097,152 bytes.
         /// </summary>
         private const int MaxPackedBytes = 2 * 1024 * 1024;
+        /// <summary>
+        /// Decompressed snapshot cap: 32 MiB. Decompression stops once it is passed, so a small
+        /// packet that expands hugely is rejected before it is inflated whole.
+        /// </summary>
+        private const int MaxSnapshotBytes = 32 * 1024 * 1024;
         /// <summary>
         /// 4096 * 4096 = 16,777,216 cells; larger explored counts are rejected before any BitArray
         /// is allocated.
@@ -278,7 +284,7 @@ namespace EncounterQoL.Modules
                 Player.m_localPlayer == null || Minimap.instance == null) return;
             try
             {
-                MapSnapshot peer = MapSnapshot.Read(Utils.Decompress(compressed));
+                MapSnapshot peer = MapSnapshot.Read(DecompressSnapshot(compressed));
                 // BitArray.Or throws on unequal lengths, so a grid of a different size is dropped
                 // here before it is stored.
                 int expected = ((BitArray)ExploredField.GetValue(Minimap.instance)).Length;
@@ -296,6 +302,26 @@ namespace EncounterQoL.Modules
                 if (rpc != null && ReferenceEquals(rpc, _registeredRpc)) rpc.InvokeRoutedRPC(sender, RpcApplied, ownerId, _localPlayerId);
             }
             catch (Exception ex) { if (_activeLog != null) _activeLog.LogWarning("[MapSync] Invalid incoming map ignored: " + ex.Message); }
+        }
+
+        /// <summary>
+        /// Inflates a snapshot compressed by Utils.Compress (gzip), throwing as soon as the output
+        /// would pass MaxSnapshotBytes.
+        /// </summary>
+        private static byte[] DecompressSnapshot(byte[] compressed)
+        {
+            using (GZipStream gzip = new GZipStream(new MemoryStream(compressed), CompressionMode.Decompress))
+            using (MemoryStream output = new MemoryStream())
+            {
+                byte[] buffer = new byte[81920];
+                int read;
+                while ((read = gzip.Read(buffer, 0, buffer.Length)) > 0)
+                {
+                    if (output.Length + read > MaxSnapshotBytes) throw new InvalidDataException("Snapshot length invalid.");
+                    output.Write(buffer, 0, read);
+                }
+                return output.ToArray();
+            }
         }
 
         /// <summary>
@@ -395,9 +421,9 @@ namespace EncounterQoL.Modules
 
             internal static MapSnapshot Read(byte[] bytes)
             {
-                // Version, cell count and pin count are three ints, so at least 12 bytes; 32 MiB
-                // caps the decompressed input.
-                if (bytes == null || bytes.Length < 12 || bytes.Length > 32 * 1024 * 1024) throw new InvalidDataException("Snapshot length invalid.");
+                // Version, cell count and pin count are three ints, so at least 12 bytes;
+                // MaxSnapshotBytes caps the decompressed input.
+                if (bytes == null || bytes.Length < 12 || bytes.Length > MaxSnapshotBytes) throw new InvalidDataException("Snapshot length invalid.");
                 ZPackage package = new ZPackage(bytes);
                 int version = package.ReadInt();
                 if (version != 3) throw new InvalidDataException("Unexpected SharedMap version: " + version);

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -121,6 +122,26 @@ namespace EncounterQoL.Tests
             ZRoutedRpc.instance.HandleRoutedRPC(2L, Snapshot, 77L, PeerMap(3, 77L, 88L));
 
             Assert.Equal(new[] { 77L }, _map.m_pins.Select(p => p.m_ownerID));
+        }
+
+        [Fact]
+        public void ASmallPacketThatExpandsHugelyIsDroppedWithoutInflatingItWhole()
+        {
+            _readSwitch.Interact(_player, false, true);
+            EngineHost.RunFrames(1);
+            MemoryStream packed = new MemoryStream();
+            using (GZipStream gzip = new GZipStream(packed, CompressionLevel.Optimal, true))
+            {
+                byte[] zeros = new byte[1024 * 1024];
+                for (int i = 0; i < 256; i++) gzip.Write(zeros, 0, zeros.Length);
+            }
+            Assert.True(packed.Length < 2 * 1024 * 1024);
+
+            long before = GC.GetAllocatedBytesForCurrentThread();
+            ZRoutedRpc.instance.HandleRoutedRPC(2L, Snapshot, 77L, packed.ToArray());
+
+            Assert.True(GC.GetAllocatedBytesForCurrentThread() - before < 100L * 1024 * 1024);
+            Assert.False(_map.m_explored[3]);
         }
 
         [Fact]
